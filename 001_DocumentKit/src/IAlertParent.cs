@@ -1,0 +1,11 @@
+/*
+ * A host that shows and removes alerts for the editor.
+ */
+namespace DocumentKit
+{
+    public interface IAlertParent
+    {
+        void PresentAlert(Alert alert);
+        void DismissAlert(Alert alert);
+    }
+}

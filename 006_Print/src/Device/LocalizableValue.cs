@@ -1,0 +1,6 @@
+namespace Print.Device;
+
+public interface LocalizableValue
+{
+    string LocalizedValue { get; }
+}

@@ -1,0 +1,7 @@
+namespace Print;
+
+internal struct OverflownInset_px
+{
+    public int Left;
+    public int Right;
+}

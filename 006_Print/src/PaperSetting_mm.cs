@@ -1,0 +1,5 @@
+using Print.Device;
+using System.Collections.Immutable;
+using System.Windows;
+
+namespace Print;

@@ -1,0 +1,8 @@
+using DocumentKit.UI.WPF.Localization;
+
+namespace Print.UI.MaintenanceBox;
+
+public static class ActionsPaneLocalize
+{
+    public static string Label_Title => LocalizableTable.Interface["MaintenanceBox.Actions.Label.Title"];
+}

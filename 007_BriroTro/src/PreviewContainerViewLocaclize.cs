@@ -1,0 +1,11 @@
+using static BriroTro.LocalizableTable;
+
+namespace BriroTro
+{
+    public static class PreviewContainerViewLocaclize
+    {
+        public static string AreaDescriptionFormat_XDevice => Main["Preview_areaDescriptionFormat_XDevice"];
+        public static string AreaDescriptionFormat_XYDevice => Main["Preview_areaDescriptionFormat_XYDevice"];
+        public static string UpdatingSequences => Interface["Preview.UpdatingSequences"];
+    }
+}
