@@ -68,6 +68,8 @@ namespace Essential {
 		[DataMember]
 		public string? Copyright { get; set; }
 
+		public T ObjAs<T>() where T : ApplicationType => (T)this;
+
 		public override string? ToString() {
 			// Serializes with the runtime type so subclass properties are included, indented, and
 			// with Unicode letters left unescaped.

@@ -14,7 +14,7 @@ namespace Essential {
 		async Task<Alert.Button> PresentError(Exception error) {
 			Alert alert;
 			if (error is Error essentialError) {
-				alert = new Alert(error.Message, "");
+				alert = new Alert(error.Message, essentialError.RecoverySuggestion ?? "");
 			} else {
 				alert = new Alert(error.Message, "");
 			}

@@ -155,7 +155,7 @@ namespace Essential
 
             if (lastIntersectedIndex != null)
             {
-                Essential.Assert(firstIntersectedIndex != null);
+                System.Diagnostics.Debug.Assert(firstIntersectedIndex != null);
                 for (int i = firstIntersectedIndex.Value; i <= lastIntersectedIndex; i++)
                 {
                     var oldRange = oldRanges[i];

@@ -2,6 +2,8 @@ using System.Threading;
 
 namespace Essential
 {
+    public enum ProgressKind { Determinate, Sequence, Data }
+
     /*
      An observable object that tracks the progress of a particular unit of work.
 
@@ -243,6 +245,7 @@ namespace Essential
                 AlertInfo.Value.TaskCompletionSource.SetException(new OperationCanceledException());
                 AlertInfo = null;
                 PropertyDidChangeForKey("Alert");
+                PropertyDidChangeForKey("DisplayingAlertInfos");
             }
         }
     }

@@ -8,6 +8,8 @@ namespace Essential;
 
 #region UndoManager
 
+public delegate void StackChangedHandler();
+
 /// <summary>
 /// <para>Basic operation: To register undo (and redo) operations, begin by calling <see cref="GroupAndRegister"/>,
 /// passing a name that will be used in the Edit menu for the operation and an <see cref="T:Action"/> that performs the various registrations.

@@ -50,7 +50,10 @@ namespace PDFium
 				// Preloads the module from the x86 or x64 folder next to the entry assembly,
 				// chosen by pointer size (4 bytes means a 32-bit process), so that the later
 				// DllImport calls by name can bind to the module already in the process.
-				LoadLibrary(Path.ChangeExtension(Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), IntPtr.Size == 4 ? "x86" : "x64",  dllName), "dll"));
+				if (OperatingSystem.IsWindows()) LoadLibrary(Path.ChangeExtension(Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), IntPtr.Size == 4 ? "x86" : "x64",  dllName), "dll"));
+				// The imports name "pdfium.dll"; elsewhere than Windows that is libpdfium.
+				NativeLibrary.SetDllImportResolver(typeof(PdfDocument).Assembly, (name, assembly, searchPath) =>
+					name.Equals("pdfium.dll", StringComparison.OrdinalIgnoreCase) ? NativeLibrary.Load(dllName, assembly, searchPath) : IntPtr.Zero);
 				// Constructing the initializer calls FPDF_InitLibrary, and storing it in the
 				// holder keeps that from being repeated.
 				PDFiumInitializerHolder.initializer = new PDFiumInitializer();

@@ -4,7 +4,7 @@
  */
 using System.Collections.Generic;
 
-namespace DocumentKit.UndoManager_private
+namespace Essential.UndoManager_private
 {
     internal class UndoGroup
     {

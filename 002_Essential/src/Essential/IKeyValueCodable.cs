@@ -4,7 +4,7 @@
  */
 using System;
 
-namespace DocumentKit
+namespace Essential
 {
 
     public interface IKeyValueSetNotified

@@ -1,12 +1,13 @@
 /*
  * One reversible change inside an undo group. PropertyUndoOperation keeps an object, a key path
- * and the value to write back, and ActionUndoOperation keeps a callback. Perform applies the
- * stored change, and UndoManager counts on that change registering its own inverse to build the
- * redo group. IsHeavy flags operations that hold much memory, so UndoManager can limit them.
+ * and the value read there when it was registered, and ActionUndoOperation keeps a callback.
+ * Perform applies the stored change, and UndoManager counts on that change registering its own
+ * inverse to build the redo group. IsHeavy flags operations that hold much memory, so UndoManager
+ * can limit them.
  */
 using System;
 
-namespace DocumentKit.UndoManager_private
+namespace Essential.UndoManager_private
 {
     internal abstract class UndoOperation
     {
@@ -16,31 +17,28 @@ namespace DocumentKit.UndoManager_private
         }
         public abstract void Perform();
     }
-    internal class PropertyUndoOperation : UndoOperation
+    internal interface IPropertyUndoOperation<out T>
     {
-        public object Target;
-        public string PropertyKey;
+        T Target { get; }
+        string PropertyKey { get; }
+    }
+    internal class PropertyUndoOperation<T> : UndoOperation, IPropertyUndoOperation<T> where T : class
+    {
+        public T Target { get; }
+        public string PropertyKey { get; }
         public object Value;
-        public PropertyUndoOperation(object target, string propertyKey, object oldValue, bool isHeavy) : base(isHeavy)
+        public PropertyUndoOperation(T target, string propertyKey, bool isHeavy) : base(isHeavy)
         {
             Target = target;
             PropertyKey = propertyKey;
-            Value = oldValue;
+            Value = ReflectorUtil.GetObjectForKeyPath(target, propertyKey);
             IsHeavy = isHeavy;
         }
         public override void Perform()
         {
-            // A target implementing IKeyValueCodable is written through that interface; any other
-            // target goes through the general object form.
-            var target = Target as IKeyValueCodable;
-            if (target != null)
-            {
-                target.SetObjectForKeyPath(PropertyKey, Value);
-            }
-            else
-            {
-                Target.SetObjectForKeyPath(PropertyKey, Value);
-            }
+            // The value is written by key path through the target's own setter (or the
+            // IKeyValueCodable at the end of the path), so that the setter registers the inverse.
+            Target.SetObjectForKeyPath(PropertyKey, Value);
         }
         public override string ToString() {
             return $"Operation ({PropertyKey} to {Value})";
