@@ -52,7 +52,8 @@ namespace WinRuntimeUsb
 
     public override async Task<byte[]> Read(int? length = null)
     {
-      using(var reader = new DataReader(this.InPipe.InputStream))
+      var reader = new DataReader(this.InPipe.InputStream);
+      try
       {
         if(length == 0)
         {
@@ -89,7 +90,7 @@ namespace WinRuntimeUsb
           if(count > 0)
           {
             var buffer = reader.ReadBuffer(count);
-            Array.Copy(buffer.ToArray(), 0, result, index, count);
+            Array.Copy(buffer.ToArray(), 0, result, index, Math.Min(count, length.Value - index));
             index += count;
           }
           else
@@ -99,6 +100,11 @@ namespace WinRuntimeUsb
         }
         return result;
       }
+      finally
+      {
+        reader.DetachStream(); // Disposing an attached reader would close the pipe's stream.
+        reader.Dispose();
+      }
     }
 
     public override async Task Send(IEnumerable<byte> bytes)
@@ -107,6 +113,7 @@ namespace WinRuntimeUsb
       {
         writer.WriteBytes(bytes.ToArray());
         await writer.StoreAsync();
+        writer.DetachStream();
       }
     }
 
