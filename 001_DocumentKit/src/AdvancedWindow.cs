@@ -237,7 +237,7 @@ public class AdvancedWindow : Window, IDialogParent {
             TaskbarItemInfo.ProgressValue = 1;
             TaskbarItemInfo.ProgressState = FrontmostAlert.AlertType switch {
                 Alert.Type.Warning => TaskbarItemProgressState.Paused,
-                Alert.Type.Failure => TaskbarItemProgressState.Error,
+                Alert.Type.Error => TaskbarItemProgressState.Error,
                 _ => TaskbarItemProgressState.Paused,
             };
         } else if (FrontmostProgress != null) {

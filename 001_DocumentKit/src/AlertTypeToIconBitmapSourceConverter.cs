@@ -22,7 +22,7 @@ public class AlertTypeToIconBitmapSourceConverter : TypedValueConverter<Alert.Ty
 
 	public override BitmapSource? Convert(Alert.Type value, object parameter, System.Globalization.CultureInfo culture) => value switch
 	{
-		Alert.Type.None => null,
+		Alert.Type.Plain => null,
 		Alert.Type.Information => Information,
 		Alert.Type.Warning => WarningIcon,
 		_ => ErrorIcon

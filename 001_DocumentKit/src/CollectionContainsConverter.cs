@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Linq;
 using System.Windows.Controls;
 using System.Windows.Data;
 
@@ -13,6 +15,11 @@ public partial class CollectionContainsConverter : IMultiValueConverter
 	}
 
 	private bool CollectionIsLast;
+
+	public object Convert( object[] values, Type targetType, object parameter, System.Globalization.CultureInfo culture ) {
+		var collection = values[CollectionIsLast ? 1 : 0] as IEnumerable;
+		return collection != null && collection.Cast<object>().Contains( values[CollectionIsLast ? 0 : 1] );
+	}
 
 	public object[] ConvertBack( object value, Type[] targetTypes, object parameter, System.Globalization.CultureInfo culture ) {
 		throw new NotImplementedException();

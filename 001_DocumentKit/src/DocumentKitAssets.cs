@@ -14,7 +14,7 @@ public static class DocumentKitAssets {
             if (_localizableTable == null) {
                 _localizableTable = new LocalizableTable(
                     Assembly.GetAssembly(typeof(DocumentKitAssets))!,
-                    tableName: "DocumentKit.Localization.Localizable.strings"
+                    resourceName: "DocumentKit.Localization.Localizable.strings"
                 );
             }
             return _localizableTable;

@@ -1,3 +1,4 @@
+using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -26,6 +27,19 @@ public partial class TabBar : UserControl
 
 	public TabBar() {
 		InitializeComponent();
+		((INotifyCollectionChanged)ListBox.Items).CollectionChanged += ( sender, e ) => UpdateVisibility();
+	}
+
+	/// <summary>Collapsed while HidesWhenOneDocument is set and at most one document is open.</summary>
+	void UpdateVisibility() {
+		Visibility = HidesWhenOneDocument && ListBox.Items.Count <= 1 ? Visibility.Collapsed : Visibility.Visible;
+	}
+
+	protected override void OnPropertyChanged( DependencyPropertyChangedEventArgs e ) {
+		base.OnPropertyChanged( e );
+		if (e.Property == HidesWhenOneDocumentProperty) {
+			UpdateVisibility();
+		}
 	}
 
 	public ListBox ItemsControl => ListBox;
@@ -75,7 +89,7 @@ public partial class TabBar : UserControl
 			if (files.Length > 0) {
 				// check before casting cause could be null
 				if (Window.GetWindow( this ) is IDocumentOpenable controller) {
-					controller.OpenFilesIfSupportedTypes( files );
+					controller.OpenFiles( files );
 				}
 			}
 
