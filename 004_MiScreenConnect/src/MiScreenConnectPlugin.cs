@@ -21,7 +21,6 @@ namespace MiScreenConnect {
 		""modelName"": ""MiScreen"",
 		""displayName"": ""{(this.IsChina? "海蓝宝 a4" : "MiScreen a4")}"",
 		""printerType"": ""apollon"",
-		""headPrintsImageFromRight"": true,
 		""shouldStartScreenMakingManually"": true,
 		""completionAlertVideoName"": ""screenMakingWIN_worldwide"",
 		""printVerb"": ""screenMaking"",
@@ -31,6 +30,7 @@ namespace MiScreenConnect {
 		""mmPrintAreaY"": 300,
 		""headDotCount"": 1728,
 		""offsetBases"": [ ""top"", ""center"" ],
+		""additionalInfos"": {{ ""{ImageSplitDeviceInfo.Key}"": {{ ""headPrintsImageFromRight"": true }} }},
 		""parameterProperties"": [
 			{{
 				""identifier"": ""density"",
@@ -72,11 +72,11 @@ namespace MiScreenConnect {
 			return deviceConnection;
 		}
 		public async Task<Dialog?> MakeDialogForMaintenanceAction(MaintenanceAction maintenanceAction, DeviceDescriptor deviceDescriptor, TransportType transportType, Progress progress) => null;
-		public LocalizableTable LocalizableTable => MiScreenConnectConstants.LocalizableTable;
+		public Essential.LocalizableTable LocalizableTable => MiScreenConnectConstants.LocalizableTable;
 		private bool IsChina;
 	}
 
 	public static class MiScreenConnectConstants {
-		public static LocalizableTable LocalizableTable { get; } = new LocalizableTable(Assembly.GetExecutingAssembly(), "MiScreenConnect.Localization.Localizable.strings", false);
+		public static Essential.LocalizableTable LocalizableTable { get; } = new Essential.LocalizableTable(Assembly.GetExecutingAssembly(), "MiScreenConnect.Localization.Localizable.strings", false);
 	}
 }

@@ -1,4 +1,5 @@
 using DocumentKit;
+using Essential;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -6,19 +7,10 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
-namespace BriroTro
+namespace Print
 {
     public static class ImageSeparator
     {
-        public static void AccessBuffer(BitmapSource bitmap, ByteArrayHandler handler)
-        {
-            var stride = bitmap.PixelWidth * bitmap.Format.BitsPerPixel / 8;
-            var bytes = new byte[stride * bitmap.PixelHeight];
-            bitmap.CopyPixels(bytes, stride, 0);
-
-            handler(bytes, stride);
-        }
-
         public static BitmapSource ImageWithOperation(BitmapSource bitmap, MutableByteArrayHandler handler)
         {
             var stride = bitmap.PixelWidth * bitmap.Format.BitsPerPixel / 8;
@@ -39,9 +31,9 @@ namespace BriroTro
         /// </summary>
         /// <param name="bitmap">変換元</param>
         /// <param name="rects_px">塗る矩形</param>
-        /// <param name="color">単色画像の場合、何色にするか。255なら白、0なら黒</param>
+        /// <param name="fillingColor">単色画像の場合、何色にするか。255なら白、0なら黒</param>
         /// <param name="additionalOperations">矩形塗りの操作の後にさらにやる操作。ここの操作には色チェックがないので注意</param>
-        public static BitmapSource ImageByFillingRects(BitmapSource bitmap, Rect[] rects_px, byte color, MutableByteArrayHandler additionalOperations = null)
+        public static BitmapSource ImageByFillingRects(BitmapSource bitmap, Rect[] rects_px, byte fillingColor, MutableByteArrayHandler additionalOperations = null)
         {
             var whiteRects = rects_px.ToList();
             whiteRects.RemoveAll(rect => rect.IsEmpty);
@@ -61,7 +53,7 @@ namespace BriroTro
                     {
                         for (int j = (int)fillRect.X; j < (int)(fillRect.X + fillRect.Width); j++)
                         {
-                            buffer[stride * i + j] = color;
+                            buffer[stride * i + j] = fillingColor;
                         }
                     }
                 }
@@ -86,13 +78,13 @@ namespace BriroTro
             int additionalWhitespaceLength_start_px,
             int additionalWhitespaceLength_end_px,
             int printableAreaWidth_px,
-            bool searchFromRight)
+            bool headPrintsImageFromRight)
         {
             // まず、余白として何ピクセルにすべきかを計算する
             int positionX = 0;
             var additionalWhitespaceLength_px = (0, 0);
 
-            if (searchFromRight)
+            if (headPrintsImageFromRight)
             {
                 additionalWhitespaceLength_px.Item2 = Math.Min(location_px, additionalWhitespaceLength_start_px);
                 additionalWhitespaceLength_px.Item1 = Math.Min(printableAreaWidth_px - bitmap.PixelWidth - location_px, additionalWhitespaceLength_end_px);
@@ -118,7 +110,7 @@ namespace BriroTro
 
                 var desStride = desSize_px.width;
                 var desBytes = new byte[desStride * srcSize_px.height];
-                desBytes.Fill(255);
+                desBytes.Fill((byte)255);
 
                 var srcStride = srcSize_px.width;
                 var srcBytes = new byte[srcStride * srcSize_px.height];
@@ -149,7 +141,7 @@ namespace BriroTro
         /// <param name="searchFromRight">右から探索するかどうか（左右の余白をつける都合上、ちゃんと設定してください）</param>
         /// <param name="minimumSeparatedMargin_px">つないだ時にこのピクセル数離れるまでは別々に出力します</param>
         /// <param name="ignoringTopInset_px">上部を除いて余白判定をとります</param>
-        public static (int, BitmapSource)[] SplitHorizontalNonwhiteParts_px(BitmapSource bitmap, bool searchFromRight, int? minimumSeparatedMargin_px, int? maximumBlackLength_px, int ignoringTopInset_px, bool isDebugMode)
+        public static async Task<(int, BitmapSource)[]> SplitHorizontalNonwhiteParts_px(BitmapSource bitmap, bool searchFromRight, int? minimumSeparatedMargin_px, int? maximumBlackLength_px, int ignoringTopInset_px, bool isDebugMode)
         {
             var bitmapSize_px = (width: bitmap.PixelWidth, height: bitmap.PixelHeight);
             var stride = bitmapSize_px.width;

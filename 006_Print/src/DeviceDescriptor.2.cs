@@ -71,13 +71,16 @@ public partial class DeviceDescriptor : IEquatable<DeviceDescriptor>
 				var allConnectedSources = allSources.Where(source => source.SerializedInfo is BaseSerializedInfo).ToList();
 
 				var overridesSources = allSources.Where(source => source.SerializedInfo is OverrideSerializedInfo).ToList();
-				while (overridesSources.Count > 0)
+				var resolvesAny = true;
+				while (overridesSources.Count > 0 && resolvesAny)
 				{
 					var sources = overridesSources.ToArray();
+					resolvesAny = false;
 					foreach (var source in sources)
 					{
-						if ((allConnectedSources.FirstOrDefault(connectedSource => connectedSource.SerializedInfo.modelName == ((OverrideSerializedInfo)source.SerializedInfo).baseModelName)).TryGetValue(out var baseSource))
+						if ((allConnectedSources.Where(connectedSource => connectedSource.SerializedInfo.modelName == ((OverrideSerializedInfo)source.SerializedInfo).baseModelName).Select(s => (DeviceDescriptorSource?)s).FirstOrDefault()).TryGetValue(out var baseSource))
 						{
+							resolvesAny = true;
 							overridesSources.Remove(source);
 							allConnectedSources.Add(new DeviceDescriptorSource(((OverrideSerializedInfo)source.SerializedInfo).Connected((BaseSerializedInfo)baseSource.SerializedInfo), source.Plugin));
 						}
@@ -85,14 +88,14 @@ public partial class DeviceDescriptor : IEquatable<DeviceDescriptor>
 				}
 
 				_supportedDeviceDescriptors = modelNames
-				  .Select<string, DeviceDescriptorSource?>(modelName => allConnectedSources.FirstOrDefault(source => source.SerializedInfo.modelName == modelName))
+				  .Select(modelName => allConnectedSources.Where(source => source.SerializedInfo.modelName == modelName).Select(s => (DeviceDescriptorSource?)s).FirstOrDefault())
 				  .Where(sourceOrNull => sourceOrNull?.SerializedInfo.isDisabled != true)
 				  .Select(sourceOrNull =>
 				  {
 					  if (sourceOrNull.TryGetValue(out var source))
 					  {
 						  var deviceDescriptor = new DeviceDescriptor((BaseSerializedInfo)source.SerializedInfo, source.Plugin);
-						  if (source.Plugin.SupportsDeviceDescriptor(deviceDescriptor))
+						  if (source.Plugin?.SupportsDeviceDescriptor(deviceDescriptor) != false)
 						  {
 							  return deviceDescriptor;
 						  }
@@ -139,7 +142,7 @@ public partial class DeviceDescriptor : IEquatable<DeviceDescriptor>
 		var transportTypesStrings = serializedInfo.transportTypes ?? ["usb"];
 		TransportTypes = transportTypesStrings.Select(identifier => TransportType.WithIdentifier(identifier)).ToArray();
 
-		var offsetBases = (serializedInfo.offsetBases ?? []).Select(identifier => OffsetBase.FromIdentifier(identifier)!.Value);
+		var offsetBases = (serializedInfo.offsetBases ?? []).Select(identifier => OffsetBase.FromIdentifier(identifier)).OfType<OffsetBase>();
 		AllowedOffsetBases = offsetBases.ToArray();
 
 		var localizableTable = plugin?.LocalizableTable ?? LocalizableTable.PrintModel;
@@ -513,6 +516,7 @@ public partial class DeviceDescriptor : IEquatable<DeviceDescriptor>
 		public string[]? ancestorModelNames { get; set; }
 	}
 
+	[JsonConverter(typeof(SerializedInfoConverter))]
 	public interface ISerializedInfo
 	{
 		bool? isDisabled { get; set; }

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using Print.Device;
-using Print.Device.ConnectionError;
+using static Print.Device.ConnectionError;
 using DocumentKit;
 
 namespace Print
@@ -69,7 +69,7 @@ namespace Print
 			}
 
 			IPrintCanvas? printCanvas;
-			IPrintImageSource.ImageWithLayout? imageWithLayout;
+			IPrintImageSource.ImageWithLayout imageWithLayout;
 			{
 				IPrintImageSource source = task.PrintImageSource;
 
@@ -234,6 +234,9 @@ namespace Print
 									break;
 								case OffsetBaseVerticalPosition.Middle:
 									absoluteImageOffsetY_px = (int)( ( (printableAreaSize_px.Height - allImageSize_px.Height) * 0.5 ) - imageOffset_px.Y );
+									break;
+								case OffsetBaseVerticalPosition.Bottom:
+									absoluteImageOffsetY_px = (int)( printableAreaSize_px.Height - allImageSize_px.Height - imageOffset_px.Y );
 									break;
 								default:
 									absoluteImageOffsetY_px = (int)( imageOffset_px.Y );
@@ -416,6 +419,9 @@ namespace Print
 									break;
 								case OffsetBaseVerticalPosition.Middle:
 									headOffset_px.Item2 = ( (int)( printableAreaSize_px.Height - allImageSize_px.Height ) / 2 ) - (int)( imageOffset_px.Y );
+									break;
+								case OffsetBaseVerticalPosition.Bottom:
+									headOffset_px.Item2 = (int)( printableAreaSize_px.Height - allImageSize_px.Height ) - (int)( imageOffset_px.Y );
 									break;
 							}
 							headOffset_px.Item2 += (int)( imageSizeForDisplay_px.Height + imageRepeatMargin_px.y ) * imageRepeatY;
@@ -680,6 +686,9 @@ namespace Print
 									break;
 								case OffsetBaseVerticalPosition.Middle:
 									rect.Y += ( (outputImageSize_px.Height - allImageSize_px.Height) * 0.5 ) - imageOffset_px.Y;
+									break;
+								case OffsetBaseVerticalPosition.Bottom:
+									rect.Y += outputImageSize_px.Height - allImageSize_px.Height - imageOffset_px.Y;
 									break;
 							}
 

@@ -1,6 +1,5 @@
 using Essential;
 using System.Text.Json;
-using static Essential.Constants;
 
 namespace Print;
 

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Text.Json.Serialization;
 using System.Windows;
 using System.Windows.Media.Imaging;
-using static Essential.Diagnostics.GeneralTransaction;
 
 namespace Print;
 

@@ -105,7 +105,7 @@ public class OriginalImage: Component
                     throw new Exception("Couldn't get PDF page.");
                 }
 
-                var size_mm = DocumentKit.DpiWpf.ImagePxToMm(new(72.0), pdfPage.Size.ToWpfSize(), suppressError: true);
+                var size_mm = new Size(pdfPage.Size.Width / 72.0 * 25.4, pdfPage.Size.Height / 72.0 * 25.4);
                 size_mm.Width = Math.Round(size_mm.Width * 10.0) / 10.0;
                 size_mm.Height = Math.Round(size_mm.Height * 10.0) / 10.0;
 
@@ -128,6 +128,10 @@ public class OriginalImage: Component
                 stream.Dispose();
             throw new Exception("Couldn't load image.");
         }
+    }
+
+    public OriginalImage(BitmapSource bitmapSource) : this(_SourceStreamFrom(bitmapSource), null, disposeStream: true)
+    {
     }
 
     #endregion
@@ -266,7 +270,7 @@ public class OriginalImage: Component
                 var transformGroup = new TransformGroup();
                 // flip
                 if (flips)
-                    transformGroup.Children.Add(new ScaleTransform(-1, 1));
+                    transformGroup.Children.Add(new ScaleTransform(-1, 1, itemRect.Width / 2, 0));
                 // rotate
                 transformGroup.Children.Add(new RotateTransform(90 * orientation, 0, 0));
                 switch (orientation % 4)
@@ -313,6 +317,40 @@ public class OriginalImage: Component
         return grayBitmapBuffer;
     }
 
+    /// <summary>
+    /// The page rendered by PDFiumWpf.CreateBitmapBufferWpf, mirrored when flips as the bitmap path
+    /// mirrors (in the image's own axes: across the vertical axis of each area for even
+    /// orientations, the horizontal one for odd). pdfium does not mirror, so each area is rendered
+    /// at its mirrored place and copied back reversed.
+    /// </summary>
+    private static (byte[], int) PdfBitmapBuffer(PDFium.PdfPage pdfPage, Rect outputBounds_px, Rect[] destinationRectArray_px, PDFium.PdfRenderBitmapFormat bitmapFormat, int bytesPerPixel, PDFium.PdfRenderOptions options, int orientation, bool flips, bool isCheap)
+    {
+        var (buffer, stride) = DocumentKit.PDFiumWpf.CreateBitmapBufferWpf(pdfPage, outputBounds_px, flips ? [] : destinationRectArray_px, bitmapFormat, Colors.White, options, orientation, isCheap: isCheap);
+        if (!flips)
+            return (buffer, stride);
+        foreach (var destinationRect_px in destinationRectArray_px)
+        {
+            var area = Rect.Intersect(outputBounds_px, destinationRect_px);
+            if (area.IsEmpty || area.Width < 1 || area.Height < 1)
+                continue;
+            var mirroredArea = area;
+            if (orientation % 2 == 0)
+                mirroredArea.X = destinationRect_px.Left + destinationRect_px.Right - area.Right;
+            else
+                mirroredArea.Y = destinationRect_px.Top + destinationRect_px.Bottom - area.Bottom;
+            var (areaBuffer, areaStride) = DocumentKit.PDFiumWpf.CreateBitmapBufferWpf(pdfPage, mirroredArea, [destinationRect_px], bitmapFormat, Colors.White, options, orientation, isCheap: isCheap);
+            var (areaX, areaY) = ((int)(area.X - outputBounds_px.X), (int)(area.Y - outputBounds_px.Y));
+            var (areaWidth, areaHeight) = ((int)area.Width, (int)area.Height);
+            for (var y = 0; y < Math.Min(areaHeight, (int)outputBounds_px.Height - areaY); y++)
+            for (var x = 0; x < Math.Min(areaWidth, (int)outputBounds_px.Width - areaX); x++)
+            {
+                var (sourceX, sourceY) = (orientation % 2 == 0) ? (areaWidth - 1 - x, y) : (x, areaHeight - 1 - y);
+                Array.Copy(areaBuffer, sourceY * areaStride + sourceX * bytesPerPixel, buffer, (areaY + y) * stride + (areaX + x) * bytesPerPixel, bytesPerPixel);
+            }
+        }
+        return (buffer, stride);
+    }
+
     public BitmapSource CreateColorBitmapSource(Rect outputBounds_px, Rect[] destinationRectArray_px, int orientation, bool flips, Essential.Dpi dpi, bool isCheap = false)
     {
         if (_bitmapImage is {} bitmapImage)
@@ -323,8 +361,8 @@ public class OriginalImage: Component
         }
         else if (_pdfPage is { } pdfPage)
         {
-            var (bitmapBuffer, bitmapStride) = DocumentKit.PDFiumWpf.CreateBitmapBufferWpf(pdfPage, outputBounds_px, destinationRectArray_px, PDFium.PdfRenderBitmapFormat.Bgra, Colors.White, PDFium.PdfRenderOptions.None, orientation, isCheap: isCheap);
-            var bitmapSource = BitmapSource.Create((int)outputBounds_px.Width, (int)outputBounds_px.Height, dpi.RawValue, dpi.RawValue, PixelFormats.Bgr24, null, bitmapBuffer, bitmapStride);
+            var (bitmapBuffer, bitmapStride) = PdfBitmapBuffer(pdfPage, outputBounds_px, destinationRectArray_px, PDFium.PdfRenderBitmapFormat._4BytesBGRA, 4, PDFium.PdfRenderOptions.None, orientation, flips, isCheap);
+            var bitmapSource = BitmapSource.Create((int)outputBounds_px.Width, (int)outputBounds_px.Height, dpi.RawValue, dpi.RawValue, PixelFormats.Bgr32, null, bitmapBuffer, bitmapStride);
             bitmapSource.Freeze();
             return bitmapSource;
         }
@@ -352,10 +390,8 @@ public class OriginalImage: Component
         }
         else if (_pdfPage is { } pdfPage)
         {
-            var bitmapRenderOption = PDFium.PdfRenderOptions.GrayScale;
-            if (blackWhiteConversion.HasValue)
-                bitmapRenderOption |= PDFium.PdfRenderOptions.GrayScale4bit;
-            var (grayBitmapBuffer, grayBitmapStride) = DocumentKit.PDFiumWpf.CreateBitmapBufferWpf(pdfPage, outputBounds_px, destinationRectArray_px, PDFium.PdfRenderBitmapFormat.Gray, Colors.White, bitmapRenderOption, orientation, isCheap: isCheap);
+            var bitmapRenderOption = PDFium.PdfRenderOptions.Grayscale;
+            var (grayBitmapBuffer, grayBitmapStride) = PdfBitmapBuffer(pdfPage, outputBounds_px, destinationRectArray_px, PDFium.PdfRenderBitmapFormat._1ByteGray, 1, bitmapRenderOption, orientation, flips, isCheap);
             convertToblackWhiteIfNeeded(width_px: (int)outputBounds_px.Width, height_px: (int)outputBounds_px.Height, stride: grayBitmapStride, grayBitmapBuffer);
             var bitmapSource = BitmapSource.Create((int)outputBounds_px.Width, (int)outputBounds_px.Height, 72.0, 72.0, PixelFormats.Gray8, null, grayBitmapBuffer, grayBitmapStride);
             bitmapSource.Freeze();
@@ -429,7 +465,7 @@ public class OriginalImage: Component
                         setColor(1, 0, colorByte);
                         setColor(0, 1, colorByte);
                         break;
-                    case 5:
+                    default:
                         var level = absBitmapExpansionLevel - 4;
                         for (var deltaY = -level; deltaY <= level; deltaY += 1)
                         for (var deltaX = -level; deltaX <= level; deltaX += 1)
@@ -467,7 +503,7 @@ public class OriginalImage: Component
         {
             if (dpi is { } dpi_)
             {
-                var size_mm = DocumentKit.DpiWpf.ImagePxToMm(dpi_, size_px, suppressError: true);
+                var size_mm = DocumentKit.DpiWpf.ImagePxToMm(dpi_, size_px, round: true);
                 size_mm.Width = Math.Round(size_mm.Width * 10.0) / 10.0;
                 size_mm.Height = Math.Round(size_mm.Height * 10.0) / 10.0;
                 return $"{size_px.Width} × {size_px.Height} px  ({size_mm.Width} × {size_mm.Height} mm)";

@@ -1,5 +1,4 @@
 using Essential;
-using Essential.LocalizedText;
 using System.Collections.Immutable;
 using System.Text.Json.Serialization;
 

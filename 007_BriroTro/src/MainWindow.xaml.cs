@@ -17,7 +17,6 @@ using System.Windows.Media.Imaging;
 using Essential;
 using Print;
 using Print.UI;
-using Print.DeviceSettingParameter;
 
 using Properties = BriroTro.Properties.Settings;
 using System.Collections.Generic;
@@ -121,6 +120,7 @@ public partial class MainWindow : DocumentsWindow<PrintDocument>
     #region コンストラクタ
     public MainWindow()
     {
+        InitializeComponent();
         // Bound in code so that SOK, executed from the user-enter box, reaches CopyDefaultSetting.
         CommandBindings.Add(new CommandBinding(UserEnterBoxConstants.SOK, CopyDefaultSetting));
 
@@ -163,6 +163,15 @@ public partial class MainWindow : DocumentsWindow<PrintDocument>
         })).ToArray();
 
         DocumentsTabBar.HidesWhenOneDocument = appType.HidesTabBarWhenOneDocument;
+
+        // The sequence preview shows while the inspector shows its advanced page.
+        Observers = Observers.Append(new PropertyObserver<DocumentKit.Inspector.Inspector>(Inspector, DocumentKit.Inspector.Inspector.CurrentPageIdentifierProperty, (sender, e) =>
+        {
+            PreviewContainerView.ShowsSequences = (e.NewValue as string) == "advanced";
+        })).ToArray();
+        Loaded += PresentUserEnterBoxIfNeeded;
+        // A closed window must stop polling: CopyDefaultSetting replaces this window with another.
+        Closed += (sender, e) => AutoImportTimer?.Stop();
     }
     #endregion
 
@@ -227,7 +236,7 @@ public partial class MainWindow : DocumentsWindow<PrintDocument>
         // Bitmap goes on the general page only when there is no advanced page, because the
         // advanced page already yields it for monochrome devices. This keeps it from appearing
         // twice.
-        if (advancedPageDescriptor == null && deviceDescriptor.ColorAbility == ColorAbility.Monochromatic)
+        if (advancedPageDescriptor == null && deviceDescriptor.ColorAbility == ColorAbility.BlackWhite)
         {
             scrollablePaneDescriptors.Add(new InspectorPaneDescriptor<Inspector_Bitmap>());
         }
@@ -250,7 +259,7 @@ public partial class MainWindow : DocumentsWindow<PrintDocument>
         // there.
         System.Collections.Generic.IEnumerable<IInspectorPaneDescriptor> InspectorPaneDescriptors()
         {
-            if (deviceDescriptor.ColorAbility == ColorAbility.Monochromatic)
+            if (deviceDescriptor.ColorAbility == ColorAbility.BlackWhite)
             {
                 yield return new InspectorPaneDescriptor<Inspector_Bitmap>();
             }
@@ -323,6 +332,31 @@ public partial class MainWindow : DocumentsWindow<PrintDocument>
 
 public partial class MainWindow
 {
+    #region UserEnterBox
+    /// <summary>
+    /// Asks for the mail address and licence key while UserInfo holds none. Its OK runs
+    /// CopyDefaultSetting (bound in the constructor) and its Exit quits the app.
+    /// </summary>
+    [SuppressMessage("Reliability", "CA2012:ValueTasks を正しく使う", Justification = "<保留中>")]
+    private void PresentUserEnterBoxIfNeeded(object sender, RoutedEventArgs e)
+    {
+        if (!string.IsNullOrEmpty(UserInfo.Default.Mail) && !string.IsNullOrEmpty(UserInfo.Default.LKey)) return;
+
+        var dialog = new Dialog
+        {
+            Title = MainWindowCommands.ShowUserInfoBox.Text,
+            ShowsCloseButton = false,
+        };
+        var factory = new FrameworkElementFactory(typeof(UserEnterBox));
+        factory.SetValue(UserEnterBox.DialogProperty, dialog);
+        dialog.DataTemplate = new DataTemplate
+        {
+            VisualTree = factory,
+        };
+        PresentDialog(dialog);
+    }
+    #endregion
+
     #region DebugMultiplePrint
     private void DebugMultiplePrint_CanExecute(object sender, CanExecuteRoutedEventArgs e)
     {

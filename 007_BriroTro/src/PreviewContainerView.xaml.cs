@@ -124,8 +124,7 @@ namespace BriroTro
             List<string> descriptions = new();
 
             if (deviceDescriptor != null && canvas != null) {
-                int dpi = deviceDescriptor.Dpi;
-                if (deviceDescriptor.AdditionalInfos.GetValueOrDefault().canMoveHeadYPosition) {
+                if (deviceDescriptor.AdditionalInfos.GetValueOrDefault<ImageSplitDeviceInfo>().canMoveHeadYPosition) {
                     descriptions.Add(string.Format(PreviewContainerViewLocalize.AreaDescriptionFormat_XYDevice, canvas.Size_mm.Width, canvas.Size_mm.Height, deviceDescriptor.HeadWidth_mm));
                 }
                 else {

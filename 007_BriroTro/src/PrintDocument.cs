@@ -184,37 +184,34 @@ namespace BriroTro
 			imageSize_px.Width=imageSize_px.Height*imageWidthPerHeight;
 			imageSize_px.Width=(int)Math.Ceiling(imageSize_px.Width);
 			imageSize_px.Height=(int)Math.Ceiling(imageSize_px.Height);
-			var colorAbility=this.DeviceDescriptor?.ColorAbility??global::Print.ColorAbility.Monochrome1;
+			var colorAbility=this.DeviceDescriptor?.ColorAbility??global::Print.ColorAbility.BlackWhite;
 			switch(colorAbility) {
-				case global::Print.ColorAbility.Monochrome1:{
+				case global::Print.ColorAbility.BlackWhite:{
 					//image data is bi color px, so we have to apply ImageConvertionThreshold
 					this.PrintedImage=this.OriginalImage.CreateGrayBitmapSource(
-						bitmapSize_px: new Rect(imageSize_px),
-						imageAreas_px: new[]{ new Rect(imageSize_px) },
+						outputBounds_px: new Rect(imageSize_px),
+						destinationRectArray_px: new[]{ new Rect(imageSize_px) },
 						orientation: this.ImageOrientation,
-						flipsHorizontal: this.FlipsImageHorizontal,
-						bitmapConvertingThreshold: (this.ImageBitmapConvertionThreshold,0),
-						frozen: true
+						flips: this.FlipsImageHorizontal,
+						blackWhiteConversion: (this.ImageBitmapConvertionThreshold,this.ImageBitmapExpansionLevel)
 					);
 				}break;
-				case global::Print.ColorAbility.Gray16:{
+				case global::Print.ColorAbility.Grayscale:{
 					this.PrintedImage=this.OriginalImage.CreateGrayBitmapSource(
-						bitmapSize_px: new Rect(imageSize_px),
-						imageAreas_px: new[]{ new Rect(imageSize_px) },
+						outputBounds_px: new Rect(imageSize_px),
+						destinationRectArray_px: new[]{ new Rect(imageSize_px) },
 						orientation: this.ImageOrientation,
-						flipsHorizontal: this.FlipsImageHorizontal,
-						bitmapConvertingThreshold: null,
-						frozen: true
+						flips: this.FlipsImageHorizontal,
+						blackWhiteConversion: null
 					);
 				}break;
-				case global::Print.ColorAbility.Color8:{
+				case global::Print.ColorAbility.FullColor:{
 					this.PrintedImage=this.OriginalImage.CreateColorBitmapSource(
-						bitmapSize_px: new Rect(imageSize_px),
-						imageAreas_px: new[]{ new Rect(imageSize_px) },
+						outputBounds_px: new Rect(imageSize_px),
+						destinationRectArray_px: new[]{ new Rect(imageSize_px) },
 						orientation: this.ImageOrientation,
-						flipsHorizontal: this.FlipsImageHorizontal,
-						dpi: new Dpi(96),
-						frozen: true
+						flips: this.FlipsImageHorizontal,
+						dpi: new Dpi(96)
 					);
 				}break;
 			}
@@ -353,7 +350,7 @@ namespace BriroTro
 					return Size.Empty;
 				}
 				var imageSizeForDisplay_px=this.ImageSizeForDisplay_px;
-				return this.DeviceDescriptor.Dpi.ImagePxToMm(imageSizeForDisplay_px,floor: true);
+				return this.DeviceDescriptor.Dpi.ImagePxToMm(imageSizeForDisplay_px,round: true);
 			}
 		}
 		protected string[] KeysForValuesAffectingImageSizeForDisplay_px=>new List<string> {
@@ -382,7 +379,7 @@ namespace BriroTro
 					case global::Print.OffsetBaseHorizontalPosition.Right:{
 						rect.X=canvasSize.Width-rect.Width-this.ImageOffset_mm.X;
 					}break;
-					case global::Print.OffsetBaseHorizontalPosition.Center:{
+					case global::Print.OffsetBaseHorizontalPosition.Middle:{
 						rect.X=(canvasSize.Width-rect.Width)*0.5f+this.ImageOffset_mm.X;
 					}break;
 				}
@@ -390,7 +387,7 @@ namespace BriroTro
 					case global::Print.OffsetBaseVerticalPosition.Top:{
 						rect.Y=this.ImageOffset_mm.Y;
 					}break;
-					case global::Print.OffsetBaseVerticalPosition.Center:{
+					case global::Print.OffsetBaseVerticalPosition.Middle:{
 						rect.Y=(canvasSize.Height-rect.Height)*0.5f-this.ImageOffset_mm.Y;
 					}break;
 					case global::Print.OffsetBaseVerticalPosition.Bottom:{
@@ -433,6 +430,7 @@ namespace BriroTro
 		public static string[] KeyPathsForValuesAffectingSequences=>new[]{
 			nameof(OriginalImage),
 			nameof(DeviceDescriptor),
+			nameof(Canvas),
 			nameof(ImageBitmapConvertionThreshold),
 			nameof(ImageBitmapExpansionLevel),
 			nameof(ImageOffset_mm),
@@ -460,7 +458,7 @@ namespace BriroTro
 			if(this.CurrentDeviceSetting is not null) {
 				this.CurrentDeviceSetting.GetValue(key);
 				var fullkey=$"CurrentDeviceSetting.{key}";
-				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingDeviceSetting),this,fullkey,canUndo:false);
+				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingDeviceSetting),this,fullkey,isHeavy:false);
 			}
 		}
 
@@ -471,6 +469,7 @@ namespace BriroTro
 					var param=this.DeviceDescriptor?.ParameterProperties.First((param)=>param.Identifier==key);
 					if(param is Print.DeviceSettingParameter.NumberParameter numberParam) {
 						doubleValue=numberParam.ConstrainValue(doubleValue);
+						value=doubleValue;
 					}
 					this.CurrentDeviceSetting.SetValue(key,doubleValue);
 				}
@@ -488,7 +487,7 @@ namespace BriroTro
 		public Print.OriginalImage OriginalImage {
 			private set {
 				if(this._originalImage==value) return;
-				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingImage),this,nameof(OriginalImage),canUndo:value is not null);
+				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingImage),this,nameof(OriginalImage),isHeavy:value is not null);
 				this._originalImage=value;
 				this.CurrentPropertyDidChange(nameof(OriginalImage));
 				GC.Collect();
@@ -501,7 +500,7 @@ namespace BriroTro
 		public double ImageBitmapConvertionThreshold {
 			set {
 				if(this.OriginalImageDrawingOptions.ImageBitmapConvertionThreshold == value) return;
-				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingBitmapConversionThreshold),this,nameof(ImageBitmapConvertionThreshold),canUndo:false);
+				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingBitmapConversionThreshold),this,nameof(ImageBitmapConvertionThreshold),isHeavy:false);
 				this.OriginalImageDrawingOptions.ImageBitmapConvertionThreshold = value;
 				this.CurrentPropertyDidChange(nameof(ImageBitmapConvertionThreshold));
 				this.UpdatePrintedImage();
@@ -513,7 +512,7 @@ namespace BriroTro
 		public int ImageBitmapExpansionLevel {
 			set {
 				if(this.OriginalImageDrawingOptions.ImageBitmapExpansionLevel==value) return;
-				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingBitmapExpansionLevel),this,nameof(ImageBitmapExpansionLevel),canUndo:false);
+				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingBitmapExpansionLevel),this,nameof(ImageBitmapExpansionLevel),isHeavy:false);
 				this.OriginalImageDrawingOptions.ImageBitmapExpansionLevel=value;
 				this.CurrentPropertyDidChange(nameof(ImageBitmapExpansionLevel));
 				this.UpdatePrintedImage();
@@ -527,7 +526,7 @@ namespace BriroTro
 			set {
 				if(this.MutablePrintTask.DeviceDescriptor==value) return;
 				this.UndoManager.GroupAndRegister(this.getActionName(UndoAction.changingPrinterModel),()=>{
-					this.UndoManager.RegisterUndoOperation(this,nameof(DeviceDescriptor),canUndo:false);
+					this.UndoManager.RegisterUndoOperation(this,nameof(DeviceDescriptor),isHeavy:false);
 					this.MutablePrintTask.DeviceDescriptor=value;
 					this.CurrentPropertyDidChange(nameof(DeviceDescriptor));
 					var newDescriptor=this.MutablePrintTask.DeviceDescriptor;
@@ -571,7 +570,7 @@ namespace BriroTro
 		public Print.IPrintCanvas Canvas {
 			set {
 				if(this.MutablePrintTask.Canvas==value) return;
-				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingCanvas),this,nameof(Canvas),canUndo:false);
+				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingCanvas),this,nameof(Canvas),isHeavy:false);
 				this.MutablePrintTask.Canvas=value;
 				this.CurrentPropertyDidChange(nameof(Canvas));
 			}
@@ -582,7 +581,7 @@ namespace BriroTro
 		public Print.TransportType TransportType {
 			set {
 				if(this.MutablePrintTask.TransportType==value) return;
-				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingTransportType),this,nameof(TransportType),canUndo:false);
+				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingTransportType),this,nameof(TransportType),isHeavy:false);
 				this.MutablePrintTask.TransportType=value;
 				this.CurrentPropertyDidChange(nameof(TransportType));
 			}
@@ -594,7 +593,7 @@ namespace BriroTro
 		public Point ImageOffset_mm {
 			set {
 				if(this.OriginalImageDrawingOptions.ImageOffset_mm==value) return;
-				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.movingImage),this,nameof(ImageOffset_mm),canUndo:false);
+				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.movingImage),this,nameof(ImageOffset_mm),isHeavy:false);
 				this.OriginalImageDrawingOptions.ImageOffset_mm=value;
 				this.CurrentPropertyDidChange(nameof(ImageOffset_mm));
 			}
@@ -606,7 +605,7 @@ namespace BriroTro
 			set {
 				value=new Size(Math.Round(value.Width),Math.Round(value.Height));
 				if(this.OriginalImageDrawingOptions.ImageSize_px==value) return;
-				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.resizingImage),this,nameof(ImageSize_px),canUndo:false);
+				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.resizingImage),this,nameof(ImageSize_px),isHeavy:false);
 				this.OriginalImageDrawingOptions.ImageSize_px=value;
 				this.CurrentPropertyDidChange(nameof(ImageSize_px));
 			}
@@ -618,7 +617,7 @@ namespace BriroTro
 			set {
 				if(this.OriginalImageDrawingOptions.ImageOffsetBase==value) return;
 				if(this.DeviceDescriptor?.AllowedOffsetBases.Contains(value)??false) {
-					this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingOffsetBase),this,nameof(ImageOffsetBase),canUndo:false);
+					this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingOffsetBase),this,nameof(ImageOffsetBase),isHeavy:false);
 					this.OriginalImageDrawingOptions.ImageOffsetBase=value;
 					this.CurrentPropertyDidChange(nameof(ImageOffsetBase));
 				}
@@ -632,7 +631,7 @@ namespace BriroTro
 				value=value%4;
 				if(value<0) value+=4;
 				if(this.OriginalImageDrawingOptions.ImageOrientation==value) return;
-				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.rotatingImage),this,nameof(ImageOrientation),canUndo:false);
+				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.rotatingImage),this,nameof(ImageOrientation),isHeavy:false);
 				this.OriginalImageDrawingOptions.ImageOrientation=value;
 				this.UpdatePrintedImage();
 				this.CurrentPropertyDidChange(nameof(ImageOrientation));
@@ -644,7 +643,7 @@ namespace BriroTro
 		public bool FlipsImageHorizontal {
 			set {
 				if(this.OriginalImageDrawingOptions.FlipsImageHorizontal==value) return;
-				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.flippingImage),this,nameof(FlipsImageHorizontal),canUndo:false);
+				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.flippingImage),this,nameof(FlipsImageHorizontal),isHeavy:false);
 				this.OriginalImageDrawingOptions.FlipsImageHorizontal=value;
 				this.CurrentPropertyDidChange(nameof(FlipsImageHorizontal));
 			}
@@ -660,7 +659,7 @@ namespace BriroTro
 			}
 			set {
 				if(this._currentDeviceSetting==value) return;
-				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingDeviceSetting),this,nameof(CurrentDeviceSetting),canUndo:false);
+				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingDeviceSetting),this,nameof(CurrentDeviceSetting),isHeavy:false);
 				this._currentDeviceSetting=value;
 				this.CurrentPropertyDidChange(nameof(CurrentDeviceSetting));
 			}
@@ -680,7 +679,7 @@ namespace BriroTro
 					}
 				}
 				if(this.OriginalImageDrawingOptions.ImageRepeatXCount==value) return;
-				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingImageRepeatXCount),this,nameof(ImageRepeatXCount),canUndo:false);
+				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingImageRepeatXCount),this,nameof(ImageRepeatXCount),isHeavy:false);
 				this.OriginalImageDrawingOptions.ImageRepeatXCount=value;
 				this.CurrentPropertyDidChange(nameof(ImageRepeatXCount));
 			}
@@ -699,7 +698,7 @@ namespace BriroTro
 					}
 				}
 				if(this.OriginalImageDrawingOptions.ImageRepeatYCount==value) return;
-				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingImageRepeatYCount),this,nameof(ImageRepeatYCount),canUndo:false);
+				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingImageRepeatYCount),this,nameof(ImageRepeatYCount),isHeavy:false);
 				this.OriginalImageDrawingOptions.ImageRepeatYCount=value;
 				this.CurrentPropertyDidChange(nameof(ImageRepeatYCount));
 			}
@@ -713,7 +712,7 @@ namespace BriroTro
 					value=0;
 				}
 				if(this.OriginalImageDrawingOptions.ImageRepeatXMargin_mm==value) return;
-				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingImageRepeatXMargin),this,nameof(ImageRepeatXMargin_mm),canUndo:false);
+				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingImageRepeatXMargin),this,nameof(ImageRepeatXMargin_mm),isHeavy:false);
 				this.OriginalImageDrawingOptions.ImageRepeatXMargin_mm=value;
 				this.CurrentPropertyDidChange(nameof(ImageRepeatXMargin_mm));
 			}
@@ -727,7 +726,7 @@ namespace BriroTro
 					value=0;
 				}
 				if(this.OriginalImageDrawingOptions.ImageRepeatYMargin_mm==value) return;
-				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingImageRepeatYMargin),this,nameof(ImageRepeatYMargin_mm),canUndo:false);
+				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingImageRepeatYMargin),this,nameof(ImageRepeatYMargin_mm),isHeavy:false);
 				this.OriginalImageDrawingOptions.ImageRepeatYMargin_mm=value;
 				this.CurrentPropertyDidChange(nameof(ImageRepeatYMargin_mm));
 			}
@@ -747,7 +746,7 @@ namespace BriroTro
 					}
 				}
 				if(this.OriginalImageDrawingOptions.MinimumSeparatedXMargin_mm==value) return;
-				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingMinimumSeparatedXMargin),this,nameof(MinimumSeparatedXMargin_mm),canUndo:false);
+				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingMinimumSeparatedXMargin),this,nameof(MinimumSeparatedXMargin_mm),isHeavy:false);
 				this.OriginalImageDrawingOptions.MinimumSeparatedXMargin_mm=value;
 				this.CurrentPropertyDidChange(nameof(MinimumSeparatedXMargin_mm));
 			}
@@ -766,7 +765,7 @@ namespace BriroTro
 					}
 				}
 				if(this.OriginalImageDrawingOptions.MaximumBlackXLength_mm==value) return;
-				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingMaximumBlackXLength),this,nameof(MaximumBlackXLength_mm),canUndo:false);
+				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingMaximumBlackXLength),this,nameof(MaximumBlackXLength_mm),isHeavy:false);
 				this.OriginalImageDrawingOptions.MaximumBlackXLength_mm=value;
 				this.CurrentPropertyDidChange(nameof(MaximumBlackXLength_mm));
 			}
@@ -777,7 +776,7 @@ namespace BriroTro
 			}
 			set {
 				if(this.OriginalImageDrawingOptions.UsesMinimumSeparatedXMargin==value) return;
-				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingUsesMinimumSeparatedXMargin),this,nameof(UsesMinimumSeparatedXMargin),canUndo:false);
+				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingUsesMinimumSeparatedXMargin),this,nameof(UsesMinimumSeparatedXMargin),isHeavy:false);
 				this.OriginalImageDrawingOptions.UsesMinimumSeparatedXMargin=value;
 				this.CurrentPropertyDidChange(nameof(UsesMinimumSeparatedXMargin));
 			}
@@ -788,7 +787,7 @@ namespace BriroTro
 			}
 			set {
 				if(this.OriginalImageDrawingOptions.UsesMaximumBlackXLength==value) return;
-				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingUsesMaximumBlackXLength),this,nameof(UsesMaximumBlackXLength),canUndo:false);
+				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingUsesMaximumBlackXLength),this,nameof(UsesMaximumBlackXLength),isHeavy:false);
 				this.OriginalImageDrawingOptions.UsesMaximumBlackXLength=value;
 				this.CurrentPropertyDidChange(nameof(UsesMaximumBlackXLength));
 			}
@@ -806,7 +805,7 @@ namespace BriroTro
 					value=100;
 				}
 				if(this.OriginalImageDrawingOptions.AdditionalWhitespaceLength_start_mm==value) return;
-				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingAdditionalWhitespaceLength),this,nameof(AdditionalWhitespaceLength_start_mm),canUndo:false);
+				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingAdditionalWhitespaceLength),this,nameof(AdditionalWhitespaceLength_start_mm),isHeavy:false);
 				this.OriginalImageDrawingOptions.AdditionalWhitespaceLength_start_mm=value;
 				this.CurrentPropertyDidChange(nameof(AdditionalWhitespaceLength_start_mm));
 			}
@@ -823,7 +822,7 @@ namespace BriroTro
 					value=100;
 				}
 				if(this.OriginalImageDrawingOptions.AdditionalWhitespaceLength_end_mm==value) return;
-				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingAdditionalWhitespaceLength),this,nameof(AdditionalWhitespaceLength_end_mm),canUndo:false);
+				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingAdditionalWhitespaceLength),this,nameof(AdditionalWhitespaceLength_end_mm),isHeavy:false);
 				this.OriginalImageDrawingOptions.AdditionalWhitespaceLength_end_mm=value;
 				this.CurrentPropertyDidChange(nameof(AdditionalWhitespaceLength_end_mm));
 			}
@@ -831,7 +830,7 @@ namespace BriroTro
 		public TCylinder Cylinder {
 			set {
 				if(this._cylinder==value) return;
-				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingDeviceSetting),this,nameof(Cylinder),canUndo:false);
+				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.changingDeviceSetting),this,nameof(Cylinder),isHeavy:false);
 				this._cylinder=value;
 				this.CurrentPropertyDidChange(nameof(Cylinder));
 			}
@@ -848,7 +847,7 @@ namespace BriroTro
 		public async Task LoadImageFromFile(string filePath,System.IO.FileAccess fileAccess=System.IO.FileAccess.Read) {
 			await _LoadImageAndDisplayError(async ()=>{
 				using (var fileStream=new System.IO.FileStream(filePath,System.IO.FileMode.Open,fileAccess)) {
-					return new Print.OriginalImage(fileStream,filePath,isInterlacedAsynchronously:false);
+					return new Print.OriginalImage(fileStream,filePath,disposeStream:false);
 				}
 			});
 		}
@@ -1058,7 +1057,7 @@ namespace BriroTro
 						await connection.Print(
 							task,
 							progress,
-							debugPrintName: (debugMultipleCount>1)?$"Debug Multiple Print ({i+1}/{debugMultipleCount})":null
+							customProgressTitle: (debugMultipleCount>1)?$"Debug Multiple Print ({i+1}/{debugMultipleCount})":null
 						);
 						succeededCount+=1;
 					}
@@ -1091,7 +1090,7 @@ namespace BriroTro
 				}
 				if(description!=null) {
 					var alert=new WpfAlert(description,"","","");
-					alert.AlertType=Alert.Type.OK;
+					alert.AlertType=Alert.Type.Information;
 					await this.PresentAlert(alert);
 				}
 			}
@@ -1174,12 +1173,12 @@ namespace BriroTro
 			});
 			{
 				string modelName=json.modelName;
-				var descriptor=modelName is not null ? global::Print.DeviceDescriptor.SupportedDeviceDescriptors.First((someDeviceDescriptor)=>someDeviceDescriptor.ModelName==modelName) : null;
+				var descriptor=modelName is not null ? global::Print.DeviceDescriptor.SupportedDeviceDescriptors.FirstOrDefault((someDeviceDescriptor)=>someDeviceDescriptor.ModelName==modelName) : null;
 				if(descriptor is null) {
 					if(modelName is null) {
 						throw new System.IO.FileFormatException();
 					}
-					throw new System.Exception(string.Format("Device \"{0}\" is not supported.",modelName));
+					throw new FileReadingError.DeviceIsNotSupported(ApplicationType.Current.Name,Assembly.GetExecutingAssembly().GetName().Version.ToString(),modelName);
 				}
 				this.DeviceDescriptor=descriptor;
 				var imageOffsetBase=global::Print.OffsetBase.FromIdentifier(json.imageOffsetBase);
@@ -1215,7 +1214,7 @@ namespace BriroTro
 				};
 				options.Converters.Add(new Print.ObjectToDeviceSettingValueConverter());
 				var values=JsonSerializer.Deserialize<Dictionary<string,object>>(jsonCurrentDeviceSetting.GetRawText(),options);
-				var deviceSetting=global::Print.SavedDeviceSettingsManager.LastOrDefaultDeviceSetting(descriptor.ModelName);
+				var deviceSetting=global::Print.SavedDeviceSettingsManager.LastOrDefaultDeviceSetting(this.DeviceDescriptor.ModelName);
 				if(values is not null)
 					deviceSetting.LoadDictionaryForSave(values);
 				this.CurrentDeviceSetting=deviceSetting;
@@ -1258,7 +1257,7 @@ namespace BriroTro
 			}
 		}
 		protected override void ReadFromPath(string path) {
-			using (var archive=System.IO.Compression.ZipFile.Open(path,ZipArchiveMode.Update)) {
+			using (var archive=System.IO.Compression.ZipFile.Open(path,ZipArchiveMode.Read)) {
 				var settingsJsonEntry=archive.GetEntry("Settings.json");
 				if(settingsJsonEntry is null) {
 					throw new System.IO.FileFormatException();
@@ -1276,7 +1275,7 @@ namespace BriroTro
 						throw new Exception("image data is not contained.");
 					}
 					using (var imageDataStream=imageDataEntry.Open()) {
-						this.OriginalImage=new Print.OriginalImage(imageDataStream,imageFilePath,isInterlacedAsynchronously:false);
+						this.OriginalImage=new Print.OriginalImage(imageDataStream,imageFilePath,disposeStream:false);
 					}
 				}
 			}

@@ -99,7 +99,7 @@ public abstract class DeviceConnection(DeviceDescriptor deviceDescriptor, Transp
 		{
 			try
 			{
-				receivedBytes = await communicationContext.Read(1);
+				receivedBytes = await communicationContext.Read();
 			}
 			catch (PipeError.NoDevice e)
 			{
@@ -116,7 +116,7 @@ public abstract class DeviceConnection(DeviceDescriptor deviceDescriptor, Transp
 				continue;
 			}
 
-			switch (receivedBytes.First())
+			switch (receivedBytes.FirstOrDefault())
 			{
 				case ACK:
 					Console.WriteLine("received ACK.");

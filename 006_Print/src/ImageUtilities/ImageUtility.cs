@@ -71,7 +71,7 @@ namespace Print.ImageUtilities
 						DpiWpf.MmToImagePx(dpi,state.outputSize_mm).Width,
 						DpiDouble.MmToImagePx(dpi,pdfsToBeDrawn.Max(pdf => pdf.Item2.Width))),
 					DpiWpf.MmToImagePx(dpi,state.outputSize_mm).Height).ToCompatibilitySize(),
-				PdfRenderBitmapFormat.Bgr24,
+				PdfRenderBitmapFormat._3BytesBGR,
 				default(PdfRenderOptions));
 
 			try

@@ -9,10 +9,10 @@ public class HelpWindow : DocumentKit.Help.HelpWindow
     public HelpWindow()
     {
         LoadFlowDocumentReaderWithXAMLFile("help.xaml");
-        foreach (ICommand command in [
+        foreach (ICommand command in new ICommand[] {
             MainWindowCommands.About,
             MainWindowCommands.ShowUserInfoBox,
-        ])
+        })
         {
             CommandBindings.Add(new(command, MainWindowCommand_Executed));
         }

@@ -10,7 +10,6 @@ using System.Linq;
 using System.Security;
 using DocumentKit;
 using DocumentKit.Inspector;
-using DocumentKit.UIComponents;
 using Print;
 
 namespace BriroTro.Inspector {

@@ -63,7 +63,7 @@ public class Inspector_ImageSplitX_ViewModel : INotifyPropertyChanged_Plus
             if (double.TryParse(value, out double double_value))
             {
                 if (double_value < 0)   double_value = 0;
-                if (double_value > 500) double_value = 500;
+                if (double_value > 600) double_value = 600;
                 Document.MinimumSeparatedXMargin_mm = double_value;
             }
         }
@@ -77,7 +77,7 @@ public class Inspector_ImageSplitX_ViewModel : INotifyPropertyChanged_Plus
             if (double.TryParse(value, out double double_value))
             {
                 if (double_value < 0)   double_value = 0;
-                if (double_value > 500) double_value = 500;
+                if (double_value > 600) double_value = 600;
                 Document.MaximumBlackXLength_mm = double_value;
             }
         }

@@ -7,7 +7,7 @@ namespace BriroTro.PreviewView {
 
     internal static class AnimationExtension {
 
-        public static void AnimateAdditive( this IAnimatable this_, DependencyProperty property, double fromValue, double toValue, bool isAdditive = true ) {
+        public static void AnimateAdditive( this IAnimatable this_, DependencyProperty property, double fromValue, double toValue = 0, bool isAdditive = true, bool easing = true ) {
             var context = AnimationContext.CurrentContext;
             if( context == null ) {
                 this_.BeginAnimation( property, null );
@@ -19,9 +19,9 @@ namespace BriroTro.PreviewView {
                 From = fromValue,
                 To = toValue,
                 Duration = context.Duration,
-                EasingFunction = new ExponentialEase() {
+                EasingFunction = easing ? new ExponentialEase() {
                     EasingMode = context.EasingMode
-                },
+                } : null,
                 IsAdditive = isAdditive,
             };
 

@@ -66,20 +66,20 @@ namespace BriroTro.PreviewView
             set { SetValue(ImageOffsetBaseProperty, value); }
         }
         
-        public static DependencyProperty ImageOffsetProperty = DependencyProperty.Register(nameof(ImageOffset_mm), typeof(System.Windows.Point), typeof(PreviewGridView), new FrameworkPropertyMetadata(new Point(0f, 0f), FrameworkPropertyMetadataOptions.AffectsArrange, (DependencyObject sender, DependencyPropertyChangedEventArgs e) => (sender as PreviewGridView)?.SetChangedProperty<Point>(ChangedProperties.ImageOffset_mm, e)));
+        public static DependencyProperty ImageOffset_mmProperty = DependencyProperty.Register(nameof(ImageOffset_mm), typeof(System.Windows.Point), typeof(PreviewGridView), new FrameworkPropertyMetadata(new Point(0f, 0f), FrameworkPropertyMetadataOptions.AffectsArrange, (DependencyObject sender, DependencyPropertyChangedEventArgs e) => (sender as PreviewGridView)?.SetChangedProperty<Point>(ChangedProperties.ImageOffset_mm, e)));
 
         public Point ImageOffset_mm
         {
-            get { return (Point)GetValue(ImageOffsetProperty); }
-            set { SetValue(ImageOffsetProperty, value); }
+            get { return (Point)GetValue(ImageOffset_mmProperty); }
+            set { SetValue(ImageOffset_mmProperty, value); }
         }
         
-        public static DependencyProperty ImageSizeForDisplayProperty = DependencyProperty.Register(nameof(ImageSizeForDisplay_mm), typeof(Size), typeof(PreviewGridView), new FrameworkPropertyMetadata(new Size(0f, 0f), FrameworkPropertyMetadataOptions.AffectsArrange, (DependencyObject sender, DependencyPropertyChangedEventArgs e) => (sender as PreviewGridView)?.SetChangedProperty<Size>(ChangedProperties.ImageSizeForDisplay_mm, e)));
+        public static DependencyProperty ImageSizeForDisplay_mmProperty = DependencyProperty.Register(nameof(ImageSizeForDisplay_mm), typeof(Size), typeof(PreviewGridView), new FrameworkPropertyMetadata(new Size(0f, 0f), FrameworkPropertyMetadataOptions.AffectsArrange, (DependencyObject sender, DependencyPropertyChangedEventArgs e) => (sender as PreviewGridView)?.SetChangedProperty<Size>(ChangedProperties.ImageSizeForDisplay_mm, e)));
 
         public Size ImageSizeForDisplay_mm
         {
-            get { return (Size)GetValue(ImageSizeForDisplayProperty); }
-            set { SetValue(ImageSizeForDisplayProperty, value); }
+            get { return (Size)GetValue(ImageSizeForDisplay_mmProperty); }
+            set { SetValue(ImageSizeForDisplay_mmProperty, value); }
         }
 
         public static DependencyProperty ImageRepeatXCountProperty = DependencyProperty.Register(nameof(ImageRepeatXCount), typeof(int), typeof(PreviewGridView), new PropertyMetadata(1, (DependencyObject sender, DependencyPropertyChangedEventArgs e) => (sender as PreviewGridView)?._imageRepeatCountDidChange(sender, e, false)));
@@ -142,28 +142,28 @@ namespace BriroTro.PreviewView
             InvalidateArrange();
         }
         
-        public static DependencyProperty PrintableAreaSizeProperty = DependencyProperty.Register(nameof(PrintableAreaSize_mm), typeof(Size), typeof(PreviewGridView), new PropertyMetadata((DependencyObject sender, DependencyPropertyChangedEventArgs e) => (sender as PreviewGridView)?._printableSizeDidChange(sender, e)));
+        public static DependencyProperty PrintableAreaSize_mmProperty = DependencyProperty.Register(nameof(PrintableAreaSize_mm), typeof(Size), typeof(PreviewGridView), new PropertyMetadata((DependencyObject sender, DependencyPropertyChangedEventArgs e) => (sender as PreviewGridView)?._printableSizeDidChange(sender, e)));
 
         public Size PrintableAreaSize_mm
         {
-            get { return (Size)GetValue(PrintableAreaSizeProperty); }
-            set { SetValue(PrintableAreaSizeProperty, value); }
+            get { return (Size)GetValue(PrintableAreaSize_mmProperty); }
+            set { SetValue(PrintableAreaSize_mmProperty, value); }
         }
 
-        public static DependencyProperty ImageRepeatXMarginProperty = DependencyProperty.Register(nameof(ImageRepeatXMargin_mm), typeof(double), typeof(PreviewGridView), new PropertyMetadata(0.0, (DependencyObject sender, DependencyPropertyChangedEventArgs e) => (sender as PreviewGridView)?._imageRepeatMarginDidChange(e)));
+        public static DependencyProperty ImageRepeatXMargin_mmProperty = DependencyProperty.Register(nameof(ImageRepeatXMargin_mm), typeof(double), typeof(PreviewGridView), new PropertyMetadata(0.0, (DependencyObject sender, DependencyPropertyChangedEventArgs e) => (sender as PreviewGridView)?._imageRepeatMarginDidChange(e)));
         
         public double ImageRepeatXMargin_mm
         {
-            get { return (double)GetValue(ImageRepeatXMarginProperty); }
-            set { SetValue(ImageRepeatXMarginProperty, value); }
+            get { return (double)GetValue(ImageRepeatXMargin_mmProperty); }
+            set { SetValue(ImageRepeatXMargin_mmProperty, value); }
         }
         
-        public static DependencyProperty ImageRepeatYMarginProperty = DependencyProperty.Register(nameof(ImageRepeatYMargin_mm), typeof(double), typeof(PreviewGridView), new PropertyMetadata(0.0, (DependencyObject sender, DependencyPropertyChangedEventArgs e) => (sender as PreviewGridView)?._imageRepeatMarginDidChange(e)));
+        public static DependencyProperty ImageRepeatYMargin_mmProperty = DependencyProperty.Register(nameof(ImageRepeatYMargin_mm), typeof(double), typeof(PreviewGridView), new PropertyMetadata(0.0, (DependencyObject sender, DependencyPropertyChangedEventArgs e) => (sender as PreviewGridView)?._imageRepeatMarginDidChange(e)));
         
         public double ImageRepeatYMargin_mm
         {
-            get { return (double)GetValue(ImageRepeatYMarginProperty); }
-            set { SetValue(ImageRepeatYMarginProperty, value); }
+            get { return (double)GetValue(ImageRepeatYMargin_mmProperty); }
+            set { SetValue(ImageRepeatYMargin_mmProperty, value); }
         }
 
 		TranslateTransform SelectionBoxTranslateTransform;
@@ -229,7 +229,7 @@ namespace BriroTro.PreviewView
                     if (isAbsolute)
                         transform.Children.Add(new TranslateTransform(viewSize_pt.Width, 0));
                     break;
-                case OffsetBaseHorizontalPosition.Center:
+                case OffsetBaseHorizontalPosition.Middle:
                     if (isAbsolute)
                         transform.Children.Add(new TranslateTransform(-viewSize_pt.Width * 0.5, 0));
                     break;
@@ -237,12 +237,12 @@ namespace BriroTro.PreviewView
 
             switch (offsetBase.VerticalPosition)
             {
-                case OffsetBaseVerticalPosition.Top:
+                case OffsetBaseVerticalPosition.Bottom:
                     if (isAbsolute)
                         transform.Children.Add(new TranslateTransform(0, -viewSize_pt.Height));
                     transform.Children.Add(new ScaleTransform(1, -1));
                     break;
-                case OffsetBaseVerticalPosition.Center:
+                case OffsetBaseVerticalPosition.Middle:
                     if (isAbsolute)
                         transform.Children.Add(new TranslateTransform(0, -viewSize_pt.Height * 0.5));
                     transform.Children.Add(new ScaleTransform(1, -1));
@@ -269,7 +269,7 @@ namespace BriroTro.PreviewView
                     if (isAbsolute)
                         transform.Children.Add(new TranslateTransform(viewSize_pt.Width, 0));
                     break;
-                case OffsetBaseHorizontalPosition.Center:
+                case OffsetBaseHorizontalPosition.Middle:
                     if (isAbsolute)
                         transform.Children.Add(new TranslateTransform(viewSize_pt.Width * 0.5, 0));
                     break;
@@ -277,12 +277,12 @@ namespace BriroTro.PreviewView
 
             switch (offsetBase.VerticalPosition)
             {
-                case OffsetBaseVerticalPosition.Top:
+                case OffsetBaseVerticalPosition.Bottom:
                     transform.Children.Add(new ScaleTransform(1, -1));
                     if (isAbsolute)
                         transform.Children.Add(new TranslateTransform(0, viewSize_pt.Height));
                     break;
-                case OffsetBaseVerticalPosition.Center:
+                case OffsetBaseVerticalPosition.Middle:
                     transform.Children.Add(new ScaleTransform(1, -1));
                     if (isAbsolute)
                         transform.Children.Add(new TranslateTransform(0, viewSize_pt.Height * 0.5));
@@ -495,7 +495,7 @@ namespace BriroTro.PreviewView
             int yMin = 0;
             int yMax = 0;
 
-            if (offsetBase.HorizontalPosition == OffsetBaseHorizontalPosition.Center)
+            if (offsetBase.HorizontalPosition == OffsetBaseHorizontalPosition.Middle)
             {
                 xMin = -(int)Math.Floor(printableSize_mm.Width * 0.5);
                 xMin -= xMin % 5;
@@ -508,7 +508,7 @@ namespace BriroTro.PreviewView
                 xMax = (int)printableSize_mm.Width;
             }
             
-            if (offsetBase.VerticalPosition == OffsetBaseVerticalPosition.Center)
+            if (offsetBase.VerticalPosition == OffsetBaseVerticalPosition.Middle)
             {
                 yMin = -(int)Math.Floor(printableSize_mm.Height * 0.5);
                 yMin -= yMin % 5;
@@ -696,20 +696,20 @@ namespace BriroTro.PreviewView
                     case OffsetBaseHorizontalPosition.Right:
                         imageFrame_mm.X = printableAreaSize_mm.Width - imageOffset_mm.X - imageFrame_mm.Width;
                         break;
-                    case OffsetBaseHorizontalPosition.Center:
+                    case OffsetBaseHorizontalPosition.Middle:
                         imageFrame_mm.X = imageOffset_mm.X + (printableAreaSize_mm.Width - allImageArea_mm.Width) * 0.5;
                         break;
                 }
                 
                 switch (ImageOffsetBase.VerticalPosition)
                 {
-                    case OffsetBaseVerticalPosition.Bottom:
+                    case OffsetBaseVerticalPosition.Top:
                         imageFrame_mm.Y = imageOffset_mm.Y;
                         break;
-                    case OffsetBaseVerticalPosition.Center:
+                    case OffsetBaseVerticalPosition.Middle:
                         imageFrame_mm.Y = -imageOffset_mm.Y + (printableAreaSize_mm.Height - allImageArea_mm.Height) * 0.5;
                         break;
-                    case OffsetBaseVerticalPosition.Top:
+                    case OffsetBaseVerticalPosition.Bottom:
                         imageFrame_mm.Y = -imageOffset_mm.Y + (printableAreaSize_mm.Height - allImageArea_mm.Height);
                         break;
                 }
@@ -745,7 +745,7 @@ namespace BriroTro.PreviewView
 					case OffsetBaseHorizontalPosition.Left:
 						xMin = imageOffset_mm.X;
 						break;
-					case OffsetBaseHorizontalPosition.Center:
+					case OffsetBaseHorizontalPosition.Middle:
 						xMin = imageOffset_mm.X + printableAreaSize_mm.Width * 0.5;
 						break;
 					case OffsetBaseHorizontalPosition.Right:
@@ -755,13 +755,13 @@ namespace BriroTro.PreviewView
 				}
 				switch (ImageOffsetBase.VerticalPosition)
 				{
-					case OffsetBaseVerticalPosition.Bottom:
+					case OffsetBaseVerticalPosition.Top:
 						yMin = imageOffset_mm.Y;
 						break;
-					case OffsetBaseVerticalPosition.Center:
+					case OffsetBaseVerticalPosition.Middle:
 						yMin = printableAreaSize_mm.Height * 0.5 - imageOffset_mm.Y;
 						break;
-					case OffsetBaseVerticalPosition.Top:
+					case OffsetBaseVerticalPosition.Bottom:
 						yMin = printableAreaSize_mm.Height - imageOffset_mm.Y;
 						break;
 					default: throw new System.Runtime.CompilerServices.SwitchExpressionException(ImageOffsetBase.VerticalPosition);
@@ -804,8 +804,8 @@ namespace BriroTro.PreviewView
 						{
 							var oldWidth = imageFrameSwapsHeightAndWidth ? oldImageViewFrame_pt.Height : oldImageViewFrame_pt.Width;
                             var animationScaleFactor = oldWidth / ImageView.Width;
-							ImageScaleTransform.AnimateAdditive(ScaleTransform.ScaleXProperty, animationScaleFactor, 1, easing: false);
-							ImageScaleTransform.AnimateAdditive(ScaleTransform.ScaleYProperty, animationScaleFactor, 1, easing: false);
+							ImageScaleTransform.AnimateAdditive(ScaleTransform.ScaleXProperty, animationScaleFactor, 1, isAdditive: false, easing: false);
+							ImageScaleTransform.AnimateAdditive(ScaleTransform.ScaleYProperty, animationScaleFactor, 1, isAdditive: false, easing: false);
 						}
 
 						if (!ChangedPropertyValuesBeforeLayout.ContainsKey(ChangedProperties.ImageSizeForDisplay_mm))
@@ -837,7 +837,7 @@ namespace BriroTro.PreviewView
 							switch (ImageOffsetBase.HorizontalPosition)
 							{
 								case OffsetBaseHorizontalPosition.Left:
-								case OffsetBaseHorizontalPosition.Center:
+								case OffsetBaseHorizontalPosition.Middle:
 									rectInImageSpace.X += (imageFrame_mm.Width + ImageRepeatXMargin_mm) * x;
 									break;
 								case OffsetBaseHorizontalPosition.Right:
@@ -948,7 +948,7 @@ namespace BriroTro.PreviewView
 						{
 							switch (ImageOffsetBase.VerticalPosition)
 							{
-								case OffsetBaseVerticalPosition.Center:
+								case OffsetBaseVerticalPosition.Middle:
 									double yOffsetMargin_mm = imageOffset_mm.Y + allImageArea_mm.Height * 0.5;
 									double yOffsetMarginEnd_mm = imageOffset_mm.Y - allImageArea_mm.Height * 0.5;
 									if (ImageOffsetIsSnapped(new Point(0, yOffsetMargin_mm)).Item2)
@@ -958,7 +958,7 @@ namespace BriroTro.PreviewView
                                         horizontalLine = true;
 									}
 									break;
-								case OffsetBaseVerticalPosition.Top:
+								case OffsetBaseVerticalPosition.Bottom:
 									double yOffsetMargin_mm_2 = imageOffset_mm.Y + allImageArea_mm.Height;
 									if (ImageOffsetIsSnapped(new Point(0, yOffsetMargin_mm_2)).Item2)
 									{
@@ -975,12 +975,12 @@ namespace BriroTro.PreviewView
 						{
 							double yOffsetMargin_mm;
 							double? yOffsetMarginEnd_mm = null;
-							if(ImageOffsetBase.VerticalPosition == OffsetBaseVerticalPosition.Center)
+							if(ImageOffsetBase.VerticalPosition == OffsetBaseVerticalPosition.Middle)
 							{
 								yOffsetMargin_mm = imageOffset_mm.Y - allImageArea_mm.Height * 0.5;
 								yOffsetMarginEnd_mm = imageOffset_mm.Y + allImageArea_mm.Height * 0.5;
 							}
-							else // Bottom
+							else // Top
 							{
 								yOffsetMargin_mm = imageOffset_mm.Y + allImageArea_mm.Height;
 							}
@@ -999,7 +999,7 @@ namespace BriroTro.PreviewView
 						{
 							double xOffsetMargin_mm;
 							double? xOffsetMarginEnd_mm = null;
-							if(ImageOffsetBase.HorizontalPosition == OffsetBaseHorizontalPosition.Center)
+							if(ImageOffsetBase.HorizontalPosition == OffsetBaseHorizontalPosition.Middle)
 							{
 								xOffsetMargin_mm = imageOffset_mm.X - allImageArea_mm.Width * 0.5;
 								xOffsetMarginEnd_mm = imageOffset_mm.X + allImageArea_mm.Width * 0.5;
@@ -1022,7 +1022,7 @@ namespace BriroTro.PreviewView
 						{
 							double xOffsetMargin_mm;
 							double? xOffsetMarginEnd_mm = null;
-							if(ImageOffsetBase.HorizontalPosition == OffsetBaseHorizontalPosition.Center)
+							if(ImageOffsetBase.HorizontalPosition == OffsetBaseHorizontalPosition.Middle)
 							{
 								xOffsetMargin_mm = imageOffset_mm.X + allImageArea_mm.Width * 0.5;
 								xOffsetMarginEnd_mm = imageOffset_mm.X - allImageArea_mm.Width * 0.5;
@@ -1183,7 +1183,7 @@ namespace BriroTro.PreviewView
 				if(!printableAreaSize_mm.IsEmpty)
 				{
 					var offsetBase = ImageOffsetBase;
-					if (offsetBase.HorizontalPosition == OffsetBaseHorizontalPosition.Center)
+					if (offsetBase.HorizontalPosition == OffsetBaseHorizontalPosition.Middle)
 					{
 						minX = -(printableAreaSize_mm.Width * 0.5);
 						minX = minX - minX % 5;
@@ -1196,7 +1196,7 @@ namespace BriroTro.PreviewView
                         maxX = printableAreaSize_mm.Width;
                     }
                    
-					if (offsetBase.VerticalPosition == OffsetBaseVerticalPosition.Center)
+					if (offsetBase.VerticalPosition == OffsetBaseVerticalPosition.Middle)
 					{
 						minY = -(printableAreaSize_mm.Height * 0.5);
 						minY = minY - minY % 5;
@@ -1267,8 +1267,8 @@ namespace BriroTro.PreviewView
                 if (DataContext is not PrintDocument document)
                     return (50, 50);
                 var offsetBase = ImageOffsetBase;
-                return (offsetBase.HorizontalPosition == OffsetBaseHorizontalPosition.Center ? 25 : 50,
-                    offsetBase.VerticalPosition == OffsetBaseVerticalPosition.Center ? 25 : 50);
+                return (offsetBase.HorizontalPosition == OffsetBaseHorizontalPosition.Middle ? 25 : 50,
+                    offsetBase.VerticalPosition == OffsetBaseVerticalPosition.Middle ? 25 : 50);
             }
         }
 
@@ -1349,13 +1349,13 @@ namespace BriroTro.PreviewView
                             switch (e.Key)
                             {
                                 case Key.Down:
-                                    if (ImageOffsetBase.VerticalPosition == OffsetBaseVerticalPosition.Bottom)
+                                    if (ImageOffsetBase.VerticalPosition == OffsetBaseVerticalPosition.Top)
                                         offset_mm.Y += distance;
                                     else
                                         offset_mm.Y -= distance;
                                 break;
                                 case Key.Up:
-                                    if (ImageOffsetBase.VerticalPosition == OffsetBaseVerticalPosition.Bottom)
+                                    if (ImageOffsetBase.VerticalPosition == OffsetBaseVerticalPosition.Top)
                                         offset_mm.Y -= distance;
                                     else
                                         offset_mm.Y += distance;
@@ -1618,7 +1618,7 @@ namespace BriroTro.PreviewView
                 if (snapped.Item1)
                 {
                     var multiplier = 50f;
-                    if (ImageOffsetBase.HorizontalPosition == OffsetBaseHorizontalPosition.Center)
+                    if (ImageOffsetBase.HorizontalPosition == OffsetBaseHorizontalPosition.Middle)
                         multiplier *= 0.5f;
                     var nearestSnapLocation_mm = GetNearestOffsetInfo(mouseLocation_mm.X, multiplier);
                     if (Math.Abs(nearestSnapLocation_mm.diff) < currentSnapInterval_pt)
@@ -1629,7 +1629,7 @@ namespace BriroTro.PreviewView
                 if (snapped.Item2)
                 {
                     var multiplier = 50f;
-                    if (ImageOffsetBase.VerticalPosition == OffsetBaseVerticalPosition.Center)
+                    if (ImageOffsetBase.VerticalPosition == OffsetBaseVerticalPosition.Middle)
                         multiplier *= 0.5f;
                     var nearestSnapLocation_mm = GetNearestOffsetInfo(mouseLocation_mm.Y, multiplier);
                     if (Math.Abs(nearestSnapLocation_mm.diff) < currentSnapInterval_pt)
@@ -1645,10 +1645,10 @@ namespace BriroTro.PreviewView
                 var mouseOffsets_mm = new Point(mouseLocation_mm.X - _resize_mouseDownImageOffset_mm.X, mouseLocation_mm.Y - _resize_mouseDownImageOffset_mm.Y);
                 switch (ImageOffsetBase.VerticalPosition)
                 {
-					case OffsetBaseVerticalPosition.Bottom:
+					case OffsetBaseVerticalPosition.Top:
                         switch (ImageOffsetBase.HorizontalPosition)
                         {
-                            case OffsetBaseHorizontalPosition.Center:
+                            case OffsetBaseHorizontalPosition.Middle:
                                 if (_resize_thumb == selectionBox.BottomLeftThumb)
                                 {
                                     nextSize_mm.Width = Math.Max(-(mouseOffsets_mm.X * 2), marginX_mm);
@@ -1694,10 +1694,10 @@ namespace BriroTro.PreviewView
                                 break;
                         }
                         break;
-                    case OffsetBaseVerticalPosition.Center:
+                    case OffsetBaseVerticalPosition.Middle:
                         switch (ImageOffsetBase.HorizontalPosition)
                         {
-                            case OffsetBaseHorizontalPosition.Center:
+                            case OffsetBaseHorizontalPosition.Middle:
                                 if (_resize_thumb == selectionBox.TopRightThumb)
                                 {
                                     nextSize_mm.Width = Math.Max(mouseOffsets_mm.X * 2, marginX_mm);
@@ -1768,10 +1768,10 @@ namespace BriroTro.PreviewView
                                 break;
                         }
                         break;
-                    case OffsetBaseVerticalPosition.Top:
+                    case OffsetBaseVerticalPosition.Bottom:
                         switch (ImageOffsetBase.HorizontalPosition)
                         {
-                            case OffsetBaseHorizontalPosition.Center:
+                            case OffsetBaseHorizontalPosition.Middle:
                                 if (_resize_thumb == selectionBox.TopLeftThumb)
                                 {
                                     nextSize_mm.Width = Math.Max(-(mouseOffsets_mm.X * 2), marginX_mm);
@@ -1818,7 +1818,7 @@ namespace BriroTro.PreviewView
                         }
                         break;
                 }
-                document.SetImageSizeWithMaxSizeForDisplay_px(DpiWpf.MmToImagePx(deviceDescriptor.Dpi, nextSize_mm), shouldActWithinValueLimits: true);
+                document.SetImageSizeWithMaxSizeForDisplay_px(DpiWpf.MmToImagePx(deviceDescriptor.Dpi, nextSize_mm), includeRepeatedImages: true);
             }
 		}
         

@@ -95,7 +95,7 @@ namespace BriroTro.PreviewView {
 								activeThumbsVisualElements.Add(this.BottomRightThumb);
 								activeThumbsVisualElements.Add(this.BottomMiddleThumb);
 								break;
-							case OffsetBaseVerticalPosition.Center:
+							case OffsetBaseVerticalPosition.Middle:
 								activeThumbsVisualElements.Add(this.TopMiddleThumb);
 								activeThumbsVisualElements.Add(this.TopRightThumb);
 								activeThumbsVisualElements.Add(this.RightThumb);
@@ -116,7 +116,7 @@ namespace BriroTro.PreviewView {
 								activeThumbsVisualElements.Add(this.BottomLeftThumb);
 								activeThumbsVisualElements.Add(this.BottomMiddleThumb);
 								break;
-							case OffsetBaseVerticalPosition.Center:
+							case OffsetBaseVerticalPosition.Middle:
 								activeThumbsVisualElements.Add(this.TopMiddleThumb);
 								activeThumbsVisualElements.Add(this.TopLeftThumb);
 								activeThumbsVisualElements.Add(this.LeftThumb);
@@ -130,7 +130,7 @@ namespace BriroTro.PreviewView {
 								break;
 						}
 						break;
-					case OffsetBaseHorizontalPosition.Center:
+					case OffsetBaseHorizontalPosition.Middle:
 						switch (this.ImageOffsetBase.VerticalPosition) {
 							case OffsetBaseVerticalPosition.Top:
 								activeThumbsVisualElements.Add(this.LeftThumb);
@@ -139,7 +139,7 @@ namespace BriroTro.PreviewView {
 								activeThumbsVisualElements.Add(this.BottomMiddleThumb);
 								activeThumbsVisualElements.Add(this.BottomRightThumb);
 								break;
-							case OffsetBaseVerticalPosition.Center:
+							case OffsetBaseVerticalPosition.Middle:
 								// Centred on both axes means every edge may move, so all eight
 								// handles are listed.
 								foreach (Thumb thumb in allThumbsVisualElements) activeThumbsVisualElements.Add(thumb);
@@ -183,16 +183,16 @@ namespace BriroTro.PreviewView {
 			Thumb thumb = (Thumb)sender;
 			this.IsSelected = true;
 			this.Focus();
-			this.StartResize.Invoke(this, thumb, e);
+			this.StartResize?.Invoke(this, thumb, e);
 			this.TrackingThumb = thumb;
 		}
 
 		private void Thumb_DragDelta(object sender, DragDeltaEventArgs e) {
-			this.Resize.Invoke(this, e);
+			this.Resize?.Invoke(this, e);
 		}
 
 		private void Thumb_DragCompleted(object sender, DragCompletedEventArgs e) {
-			this.EndResize.Invoke(this, e);
+			this.EndResize?.Invoke(this, e);
 			this.TrackingThumb = null;
 		}
 
@@ -234,7 +234,7 @@ namespace BriroTro.PreviewView {
 			this.IsManipulationActive = true;
 			this.UpdateThumbsVisibillity();
 			e.Handled = true;
-			this.ImageManipulationStarted.Invoke(this, e);
+			this.ImageManipulationStarted?.Invoke(this, e);
 		}
 
 		/// <summary>
@@ -242,7 +242,7 @@ namespace BriroTro.PreviewView {
 		/// </summary>
 		private void UserControl_ManipulationDelta(object sender, ManipulationDeltaEventArgs e) {
 			e.Handled = true;
-			this.ImageManipulationChanged.Invoke(this, e);
+			this.ImageManipulationChanged?.Invoke(this, e);
 		}
 
 		/// <summary>
@@ -252,7 +252,7 @@ namespace BriroTro.PreviewView {
 			this.IsManipulationActive = false;
 			this.UpdateThumbsVisibillity();
 			e.Handled = true;
-			this.ImageManipulationEnded.Invoke(this, e);
+			this.ImageManipulationEnded?.Invoke(this, e);
 		}
 	}
 }

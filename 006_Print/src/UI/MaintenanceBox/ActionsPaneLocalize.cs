@@ -1,5 +1,3 @@
-using DocumentKit.UI.WPF.Localization;
-
 namespace Print.UI.MaintenanceBox;
 
 public static class ActionsPaneLocalize

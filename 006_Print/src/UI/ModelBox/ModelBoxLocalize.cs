@@ -1,5 +1,3 @@
-using DocumentKit.UI.WPF.Localization;
-
 namespace Print.UI.ModelBox;
 
 public static class ModelBoxLocalize

@@ -1,6 +1,6 @@
 using System.Windows.Input;
 
-namespace Print.UI.Toolbar
+namespace Print.UI
 {
     public static class ToolbarLocalize
     {
@@ -36,15 +36,15 @@ namespace Print.UI.Toolbar
 
     }
 
-    public static class ToolbarCommands
+    public static class PrintUICommands
     {
         public static RoutedUICommand Maintenance { get; } = new RoutedUICommand(ToolbarLocalize.MaintenanceButton_Title,
                                                                                  nameof(Maintenance),
-                                                                                 typeof(ToolbarCommands));
+                                                                                 typeof(PrintUICommands));
 
         public static RoutedUICommand SelectModel { get; } = new RoutedUICommand(ToolbarLocalize.DeviceComboBox_ToolTip,
                                                                                  nameof(SelectModel),
-                                                                                 typeof(ToolbarCommands));
+                                                                                 typeof(PrintUICommands));
 
 
     }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Markup;
 using DocumentKit;
 using Essential;
@@ -8,6 +9,12 @@ using static Print.UserInfo;
 
 namespace Print.UI.UserEnterBox
 {
+    /// <summary>The command of the OK button; its parameter is a WeakReference to the box (MainWindow handles it).</summary>
+    public static class UserEnterBoxConstants
+    {
+        public static RoutedCommand SOK { get; } = new RoutedCommand(nameof(SOK), typeof(UserEnterBoxConstants));
+    }
+
     public partial class UserEnterBox : UserControl, IComponentConnector
     {
         public static DependencyProperty DialogProperty = DependencyProperty.Register(nameof(Dialog), typeof(Dialog), typeof(UserEnterBox));
