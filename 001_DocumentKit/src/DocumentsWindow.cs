@@ -106,8 +106,7 @@ public class DocumentsWindow<T> : AdvancedWindow, IDocumentOpenable where T : Do
         }
         var properties = Application.Current?.Properties;
         if (properties?[StartupKeys.StartupDoubleClickedDocumentFilePath] is string filePath) {
-            // Removed so that a later window of this app does not open it again.
-            properties.Remove(StartupKeys.StartupDoubleClickedDocumentFilePath);
+            // Kept: a window that replaces this one at start (MainWindow.CopyDefaultSetting) opens it again.
             OpenFiles(new[] { filePath });
         }
     }

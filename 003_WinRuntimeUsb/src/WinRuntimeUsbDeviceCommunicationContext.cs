@@ -70,6 +70,10 @@ namespace WinRuntimeUsb
             {
               var buffer = reader.ReadBuffer(count);
               bytes.AddRange(buffer.ToArray());
+              if(count < this.InPipe.EndpointDescriptor.MaxPacketSize) // A short packet ends the device's reply.
+              {
+                return bytes.ToArray();
+              }
             }
             else
             {

@@ -1,8 +1,8 @@
 /*
  * A connection that sends a black-and-white bitmap to the print head column by column. A column
  * is HeadDotCount / 8 bytes, one bit a dot, set where the Gray8 pixel is darker than 128; the
- * image rows are centred on the head, row r goes to dot HeadDotCount − 1 − r (r with
- * ReverseRows), bit r % 8 of its byte (7 − r % 8 with ReverseRowBits); columns go left to right
+ * image rows are centred on the head, row r goes to dot d = HeadDotCount − 1 − r (r with
+ * ReverseRows), bit d % 8 of byte d / 8 (7 − d % 8 with ReverseRowBits); columns go left to right
  * (right to left with ReverseColumns), in blocks of at most maxBufferCount bytes.
  */
 using Essential;

@@ -645,6 +645,7 @@ namespace BriroTro
 				if(this.OriginalImageDrawingOptions.FlipsImageHorizontal==value) return;
 				this.UndoManager.RegisterSingleUndoOperation(this.getActionName(UndoAction.flippingImage),this,nameof(FlipsImageHorizontal),isHeavy:false);
 				this.OriginalImageDrawingOptions.FlipsImageHorizontal=value;
+				this.UpdatePrintedImage();
 				this.CurrentPropertyDidChange(nameof(FlipsImageHorizontal));
 			}
 			get {
@@ -1145,7 +1146,7 @@ namespace BriroTro
 				DefaultIgnoreCondition=System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull,
 			});
 			string imageFilePath="";
-			imageFilePath=jsonObject.GetProperty("minimumApplicationVersion").GetString();
+			imageFilePath=jsonObject.TryGetProperty("minimumApplicationVersion",out var minimumApplicationVersion)?minimumApplicationVersion.GetString():null;
 			if(!string.IsNullOrEmpty(imageFilePath)) {
 				var appVersion=Assembly.GetExecutingAssembly().GetName().Version;
 				var versionPattern=@"^([0-9]+)\.([0-9]+)$";
@@ -1186,7 +1187,7 @@ namespace BriroTro
 					ImageOffsetBase=imageOffsetBase.Value;
 				}
 				else {
-					ImageOffsetBase=this.DeviceDescriptor.AllowedOffsetBases.First();
+					ImageOffsetBase=this.DeviceDescriptor.AllowedOffsetBases.FirstOrDefault();
 				}
 				string cavasIdentifier=json.canvasIdentifier;
 				if(cavasIdentifier is not null) {
