@@ -57,6 +57,20 @@ public class UndoManagerTests
 	}
 
 	[Fact]
+	public void TheUndoCommandUndoesWhenThereIsSomethingToUndo()
+	{
+		var sheet = new Sheet();
+		var undoCommand = sheet.UndoManager.UndoCommand;
+		undoCommand.CanExecuteChanged += (_, _) => { };
+		Assert.False(undoCommand.CanExecute(null));
+		sheet.Title = "a";
+		Assert.True(undoCommand.CanExecute(null));
+		undoCommand.Execute(null);
+		Assert.Equal("", sheet.Title);
+		Assert.True(sheet.UndoManager.RedoCommand.CanExecute(null));
+	}
+
+	[Fact]
 	public void QuickChangesOfTheSamePropertyMergeIntoOneGroup()
 	{
 		var sheet = new Sheet();
