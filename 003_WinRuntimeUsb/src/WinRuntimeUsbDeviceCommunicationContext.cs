@@ -52,7 +52,7 @@ namespace WinRuntimeUsb
 
     public override async Task<byte[]> Read(int? length = null)
     {
-      var reader = new DataReader(this.InPipe.InputStream);
+      var reader = new DataReader(this.InPipe.InputStream) { InputStreamOptions = InputStreamOptions.Partial }; // LoadAsync completes as soon as a packet has arrived.
       try
       {
         if(length == 0)

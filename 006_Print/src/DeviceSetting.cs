@@ -2,7 +2,8 @@
  * The values of a model's device settings (DeviceSettingParameter), by parameter identifier, with
  * the parameter defaults for keys never set; the undo manager reaches them by key
  * (CurrentDeviceSetting.<key>). SavedDeviceSettingsManager keeps per model the last setting
- * values, canvas, transport and offset base across runs (UserSettings.savedDeviceSettings, JSON).
+ * values and offset base across runs (UserSettings.savedDeviceSettings, JSON), and reads a kept
+ * canvas and transport.
  * ObjectToDeviceSettingValueConverter reads a JSON setting value as bool, double or string.
  */
 using System.Text.Json;
@@ -86,8 +87,6 @@ public static class SavedDeviceSettingsManager
 	}
 
 	public static void SetLastDeviceSettingValue(object value, string key, string modelName) => Save(modelName, settings => settings.deviceSettingValues[key] = value);
-	public static void SetLastCanvasIdentifier(string identifier, string modelName) => Save(modelName, settings => settings.canvasIdentifier = identifier);
-	public static void SetLastTransportTypeIdentifier(string identifier, string modelName) => Save(modelName, settings => settings.transportTypeIdentifier = identifier);
 	public static void SetLastImageOffsetBaseIdentifier(string identifier, string modelName) => Save(modelName, settings => settings.offsetBaseIdentifier = identifier);
 
 	public static DeviceSetting LastOrDefaultDeviceSetting(string modelName)

@@ -185,8 +185,14 @@ namespace BriroTro
                 }
                 else if (e.Data.GetDataPresent(DataFormats.Tiff)) {
                     System.Console.WriteLine("OnDrop() - b");
-                    BitmapSource? bitmapSource = (BitmapSource?)e.Data.GetData(DataFormats.Tiff);
-                    System.Console.WriteLine("DATA=" + bitmapSource);
+                    try {
+                        // Other programs hand TIFF data over as a stream.
+                        BitmapSource bitmapSource = BitmapFrame.Create((Stream)e.Data.GetData(DataFormats.Tiff), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+                        await document.LoadImageFromBitmapSource(bitmapSource);
+                    }
+                    catch (Exception ex) {
+                        MessageBox.Show($"An unhandled exception occurred: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    }
                 }
                 else if (e.Data.GetDataPresent(DataFormats.Bitmap)) {
                     System.Console.WriteLine("OnDrop() - c");

@@ -33,6 +33,9 @@ namespace PDFium
 		/// </summary>
 		public IntPtr _documentPtr = IntPtr.Zero;
 
+		/// <summary>Keeps the document's bytes pinned: the library reads them until the document is closed.</summary>
+		GCHandle _dataHandle;
+
 		//================================================================================
 		// Construction
 		//================================================================================
@@ -70,6 +73,7 @@ namespace PDFium
 				using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read)) {
 					var data_buf = new byte[fs.Length];
 					fs.Read(data_buf, 0, (int)fs.Length);
+					_dataHandle = GCHandle.Alloc(data_buf, GCHandleType.Pinned);
 					_documentPtr = PInvoke.FPDF_LoadMemDocument(data_buf, data_buf.Length, null);
 				}
 			}
@@ -85,6 +89,7 @@ namespace PDFium
 
 		public PdfDocument(byte[] data_buf) {
 			lock (PDFiumLock) {
+				_dataHandle = GCHandle.Alloc(data_buf, GCHandleType.Pinned);
 				_documentPtr = PInvoke.FPDF_LoadMemDocument(data_buf, data_buf.Length, null);
 			}
 			if (_documentPtr == IntPtr.Zero) {
@@ -114,6 +119,9 @@ namespace PDFium
 					} finally {
 						_documentPtr = IntPtr.Zero;
 					}
+				}
+				if (_dataHandle.IsAllocated) {
+					_dataHandle.Free();
 				}
 				
 				_disposed = true;
