@@ -53,12 +53,14 @@ public class ProgressTests
 	{
 		var progress = new Progress();
 		var raised = new List<string?>();
-		var answer = progress.PresentAlert(new Alert("Busy", ""));
+		var alert = new Alert("Busy", "");
+		var answer = progress.PresentAlert(alert);
 		progress.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
 		progress.DismissAlertAndThrowCancelError();
 		await Assert.ThrowsAsync<OperationCanceledException>(() => answer);
 		Assert.Empty(progress.DisplayingAlertInfos);
 		Assert.Contains("DisplayingAlertInfos", raised);
+		Assert.Null(alert.Parent);
 	}
 }
 

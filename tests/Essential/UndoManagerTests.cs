@@ -79,6 +79,17 @@ public class UndoManagerTests
 		sheet.UndoManager.Undo();
 		Assert.Equal("", sheet.Title);
 		Assert.False(sheet.UndoManager.CanUndo);
+
+		// A group that also holds an action is kept apart, so its action is undone too.
+		var actionUndone = false;
+		sheet.Title = "a";
+		sheet.UndoManager.GroupAndRegister("Title", () => {
+			sheet.Title = "ab";
+			sheet.UndoManager.RegisterUndoOperation(() => actionUndone = true);
+		});
+		sheet.UndoManager.Undo();
+		Assert.Equal("a", sheet.Title);
+		Assert.True(actionUndone);
 	}
 
 	[Fact]
@@ -108,6 +119,14 @@ public class UndoManagerTests
 		Assert.True(sheet.UndoManager.IsCurrentStateSaved);
 		sheet.UndoManager.Redo();
 		Assert.False(sheet.UndoManager.IsCurrentStateSaved);
+
+		// A quick change after a save is not merged into the saved state.
+		sheet.Title = "c";
+		sheet.UndoManager.MarkCurrentStateAsSaved();
+		sheet.Title = "cd";
+		Assert.False(sheet.UndoManager.IsCurrentStateSaved);
+		sheet.UndoManager.Undo();
+		Assert.True(sheet.UndoManager.IsCurrentStateSaved);
 	}
 
 	[Fact]

@@ -198,6 +198,6 @@ namespace Essential
 
         public bool IsEmpty => _ranges.Count == 0;
 
-        public bool Equals(IndexSet? other) => _ranges.SequenceEqual(other._ranges);
+        public bool Equals(IndexSet? other) => other is not null && _ranges.SequenceEqual(other._ranges);
     }
 }

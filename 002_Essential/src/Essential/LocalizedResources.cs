@@ -62,8 +62,11 @@ namespace Essential
 					{
 						return Path.GetFileNameWithoutExtension(someLocalizedResourceName.Remove(0, nameWithoutExtension.Length + 1));
 					});
-				var cultureName = GetBestCultureName(localizedNames);
-				return nameWithoutExtension + "_" + cultureName + extension;
+				if (localizedNames.Count() > 0)
+				{
+					var cultureName = GetBestCultureName(localizedNames);
+					return nameWithoutExtension + "_" + cultureName + extension;
+				}
 			}
 			else
 			{

@@ -192,6 +192,8 @@ namespace Essential
 
         public async Task<Alert.Button> PresentAlert(Alert alert)
         {
+            // One alert is displayed at a time: an earlier one is dismissed with the cancel error.
+            DismissAlertAndThrowCancelError();
             alert.Parent = this;
             var alertInfo = new TAlertInfo
             {
@@ -242,6 +244,7 @@ namespace Essential
         {
             if (AlertInfo != null)
             {
+                AlertInfo.Value.Alert.Parent = null;
                 AlertInfo.Value.TaskCompletionSource.SetException(new OperationCanceledException());
                 AlertInfo = null;
                 PropertyDidChangeForKey("Alert");

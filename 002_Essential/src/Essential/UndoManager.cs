@@ -113,8 +113,7 @@ public class UndoManager : INotifyPropertyChanged_Plus
 		{
 			if (_currentLevel == 0)
 			{
-				new Exception("No group for register undo operation.");
-				return;
+				throw new Exception("No group for register undo operation.");
 			}
 
 			if (_currentTopGroup.Operations.Count > 0)
@@ -157,8 +156,7 @@ public class UndoManager : INotifyPropertyChanged_Plus
 		{
 			if (_currentLevel == 0)
 			{
-				new Exception("No group for register undo operation.");
-				return;
+				throw new Exception("No group for register undo operation.");
 			}
 
 			var undoOperation = new ActionUndoOperation(reverseAction, isHeavy);
@@ -276,10 +274,11 @@ public class UndoManager : INotifyPropertyChanged_Plus
 			{
 				var currentTime = DateTime.Now;
 				var merged = false;
-				if (IsUndoing == false && IsRedoing == false && LastOperationTime is not null)
+				if (IsUndoing == false && IsRedoing == false && IsCurrentStateSaved == false && LastOperationTime is not null)
 				{
 					// Property changes of the same targets and keys that follow each other within a short interval,
-					// such as repeated arrow key moves, are merged into the previous group.
+					// such as repeated arrow key moves, are merged into the previous group, unless a save came between
+					// them or the group holds more than property changes.
 					var maxInterval = 0.5;
 					var currentTopGroup = _currentTopGroup;
 
@@ -290,7 +289,8 @@ public class UndoManager : INotifyPropertyChanged_Plus
 					    topGroupOperations.OfType<IPropertyUndoOperation<object>>().ToArray() is { } topPropertyGroupOperations &&
 					    topPropertyGroupOperations.Any() &&
 					    topPropertyGroupOperations.Length == topGroupOperations.Length &&
-					    currentTopGroup.Operations.ToArray().OfType<IPropertyUndoOperation<object>>().ToArray() is { } currentPropertyOperations)
+					    currentTopGroup.Operations.ToArray().OfType<IPropertyUndoOperation<object>>().ToArray() is { } currentPropertyOperations &&
+					    currentPropertyOperations.Length == currentTopGroup.Operations.Count)
 					{
 						// Each operation can represent a property change of the same node.
 						var groupPropertyPair = GetGroupPropertyPairs(topPropertyGroupOperations);
@@ -355,7 +355,7 @@ public class UndoManager : INotifyPropertyChanged_Plus
 	{
 		if (_currentLevel > 0)
 		{
-			new Exception("Undo while editing undo manager.");
+			throw new Exception("Undo while editing undo manager.");
 		}
 
 		if (UndoGroupsStack.Count > 0)
@@ -381,7 +381,7 @@ public class UndoManager : INotifyPropertyChanged_Plus
 	{
 		if (_currentLevel > 0)
 		{
-			new Exception("Redo while editing undo manager.");
+			throw new Exception("Redo while editing undo manager.");
 		}
 
 		if (RedoGroupsStack.Count > 0)
@@ -407,7 +407,7 @@ public class UndoManager : INotifyPropertyChanged_Plus
 	{
 		if (_currentLevel > 0)
 		{
-			new Exception("Clear while editing undo manager.");
+			throw new Exception("Clear while editing undo manager.");
 		}
 		UndoGroupsStack.Clear();
 		PropertyDidChangeForKey("UndoMenuTitle");
@@ -562,7 +562,7 @@ public class UndoManager : INotifyPropertyChanged_Plus
 				{
 					for (var i = oldStartingIndex; i <= oldStartingIndex + newItems.Length - 1; i += 1)
 					{
-						collection.RemoveAt(i);
+						collection.RemoveAt(oldStartingIndex);
 					}
 					foreach (var value in oldItems.Reverse())
 					{

@@ -279,7 +279,9 @@ namespace PDFium
 		public void Clear(Essential.CompatibilityTypes.Color fillColor) {
 			// Packs the color as 0xAARRGGBB, so opaque white becomes 0xFFFFFFFF.
 			var color = (uint)((fillColor.A << 24) | (fillColor.R << 16) | (fillColor.G << 8) | (fillColor.B << 0));
-			PInvoke.FPDFBitmap_FillRect(this.PdfBitmapPtr, 0, 0, (int)BitmapSize_px.Width, (int)BitmapSize_px.Height, color);
+			lock (PdfDocument.PDFiumLock) {
+				PInvoke.FPDFBitmap_FillRect(this.PdfBitmapPtr, 0, 0, (int)BitmapSize_px.Width, (int)BitmapSize_px.Height, color);
+			}
 		}
 
 
@@ -321,7 +323,7 @@ namespace PDFium
 					}
 				}
 				catch(Exception ___) {
-
+					throw;
 				}
 				
 				GC.Collect();

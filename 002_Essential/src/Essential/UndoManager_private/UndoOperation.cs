@@ -47,7 +47,7 @@ namespace Essential.UndoManager_private
     internal class ActionUndoOperation : UndoOperation
     {
         public Action Action;
-        Guid Guid;
+        Guid Guid = Guid.NewGuid();
         public ActionUndoOperation(Action action, bool isHeavy) : base(isHeavy)
         {
             Action = action;
