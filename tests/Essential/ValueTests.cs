@@ -39,6 +39,7 @@ public class IndexSetTests
 		Assert.Null(new IndexRange(0, 2).IntersectionRange(new IndexRange(5, 2)));
 		Assert.Equal(IndexRange.FromTo(1, 1), new IndexRange(0, 2).IntersectionRange(new IndexRange(1, 4)));
 		Assert.Equal(IndexRange.FromTo(0, 6), new IndexRange(0, 2).UnionRange(new IndexRange(5, 2)));
+		Assert.Equal(new IndexRange(5, 2), new IndexRange(0, 0).UnionRange(new IndexRange(5, 2)));
 		Assert.Null(new IndexRange(4, 0).MaxIndex);
 	}
 }

@@ -26,7 +26,7 @@ public struct IndexRange: IComparable, IEquatable<IndexRange> {
 	}
 	/// <summary>
 	/// The result spans both ranges, including any gap between them: [2..3] with [7..7] gives
-	/// [2..7], Length 6. If either range is empty, a copy of this range is returned.
+	/// [2..7], Length 6. If either range is empty, a copy of the other one is returned.
 	/// </summary>
 	public IndexRange UnionRange(IndexRange other) {
 		if (other.Length > 0 && Length > 0) {
@@ -34,7 +34,7 @@ public struct IndexRange: IComparable, IEquatable<IndexRange> {
 			int max = Math.Max(other.MaxIndex.GetValueOrDefault(), MaxIndex.GetValueOrDefault());
 			return new IndexRange(min, max - min + 1);
 		}
-		return new IndexRange(this.Location, this.Length);
+		return Length > 0 ? new IndexRange(this.Location, this.Length) : other;
 	}
 	/// <summary>
 	/// Overlap of the inclusive bounds: [2..6] and [4..13] give [4..6], while disjoint or empty
@@ -59,7 +59,7 @@ public struct IndexRange: IComparable, IEquatable<IndexRange> {
 
 	public int CompareTo(object? otherObject) {
 		if (otherObject is IndexRange other) {
-			int n = (this.Location - other.Location) * 100;
+			int n = this.Location.CompareTo(other.Location);
 			if (n == 0) {
 				return this.Length - other.Length;
 			}
