@@ -87,14 +87,14 @@ namespace Print
             if (headPrintsImageFromRight)
             {
                 additionalWhitespaceLength_px.Item2 = Math.Min(location_px, additionalWhitespaceLength_start_px);
-                additionalWhitespaceLength_px.Item1 = Math.Min(printableAreaWidth_px - bitmap.PixelWidth - location_px, additionalWhitespaceLength_end_px);
+                additionalWhitespaceLength_px.Item1 = Math.Max(0, Math.Min(printableAreaWidth_px - bitmap.PixelWidth - location_px, additionalWhitespaceLength_end_px));
 
                 positionX = location_px - additionalWhitespaceLength_px.Item2;
             }
             else
             {
                 additionalWhitespaceLength_px.Item1 = Math.Min(location_px, additionalWhitespaceLength_start_px);
-                additionalWhitespaceLength_px.Item2 = Math.Min(printableAreaWidth_px - bitmap.PixelWidth - location_px, additionalWhitespaceLength_end_px);
+                additionalWhitespaceLength_px.Item2 = Math.Max(0, Math.Min(printableAreaWidth_px - bitmap.PixelWidth - location_px, additionalWhitespaceLength_end_px));
 
                 positionX = location_px - additionalWhitespaceLength_px.Item1;
             }
@@ -154,7 +154,7 @@ namespace Print
             {
                 // x座標
                 int x = searchFromRight ? (bitmapSize_px.width - 1) - i : i;
-                for (int j = 0; j < bitmapSize_px.height - ignoringTopInset_px; j++)
+                for (int j = ignoringTopInset_px; j < bitmapSize_px.height; j++)
                 {
                     // y座標
                     byte color = (bytes[j * stride + x]);

@@ -71,20 +71,18 @@ public partial class DeviceDescriptor : IEquatable<DeviceDescriptor>
 				var allConnectedSources = allSources.Where(source => source.SerializedInfo is BaseSerializedInfo).ToList();
 
 				var overridesSources = allSources.Where(source => source.SerializedInfo is OverrideSerializedInfo).ToList();
-				var resolvesAny = true;
-				while (overridesSources.Count > 0 && resolvesAny)
+				while (overridesSources.Count > 0)
 				{
 					var sources = overridesSources.ToArray();
-					resolvesAny = false;
 					foreach (var source in sources)
 					{
 						if ((allConnectedSources.Where(connectedSource => connectedSource.SerializedInfo.modelName == ((OverrideSerializedInfo)source.SerializedInfo).baseModelName).Select(s => (DeviceDescriptorSource?)s).FirstOrDefault()).TryGetValue(out var baseSource))
 						{
-							resolvesAny = true;
 							overridesSources.Remove(source);
 							allConnectedSources.Add(new DeviceDescriptorSource(((OverrideSerializedInfo)source.SerializedInfo).Connected((BaseSerializedInfo)baseSource.SerializedInfo), source.Plugin));
 						}
 					}
+					if (overridesSources.Count == sources.Length) break;
 				}
 
 				_supportedDeviceDescriptors = modelNames

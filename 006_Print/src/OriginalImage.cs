@@ -102,6 +102,7 @@ public class OriginalImage: Component
                 }
                 catch
                 {
+                    pdfDoc.Dispose();
                     throw new Exception("Couldn't get PDF page.");
                 }
 
@@ -116,10 +117,15 @@ public class OriginalImage: Component
                     Size_px = null;
 
                     _pdfPage = pdfPage;
+                    _pdfDocument = pdfDoc;
                     IsVectorImage = true;
                 }
                 else
+                {
+                    pdfPage.Dispose();
+                    pdfDoc.Dispose();
                     throw new Exception("Image size is too small.");
+                }
             }
         }
         else
@@ -144,6 +150,7 @@ public class OriginalImage: Component
             if (disposing)
             {
                 _pdfPage?.Dispose();
+                _pdfDocument?.Dispose();
             }
 
             _isDisposed = true;
@@ -156,6 +163,7 @@ public class OriginalImage: Component
     #region Properties
 
     private PDFium.PdfPage? _pdfPage = null;
+    private PDFium.PdfDocument? _pdfDocument = null;
     private BitmapImage? _bitmapImage = null;
 
     private bool _isDisposed;

@@ -130,6 +130,7 @@ public abstract class DeviceConnection(DeviceDescriptor deviceDescriptor, Transp
 			await Task.Delay(500);
 			++tryCount;
 		}
+		throw new ConnectionError.ReceivedInvalidData();
 	}
 
 	public interface IStatusElement

@@ -89,7 +89,7 @@ namespace Print.ImageUtilities
 						{
 							pdfRenderer.Clear();
 							var offsetedRect_mm = targetRect_mm;
-							offsetedRect_mm.Location = new Point(targetRect_mm.Left - clipRect_mm.Left, -offset_mm);
+							offsetedRect_mm.Location = new Point(targetRect_mm.Left - clipRect_mm.Left, Math.Min(0, targetRect_mm.Top - offset_mm));
 							pdfRenderer.DrawPage(pdfPage, DpiWpf.MmToImagePx(dpi,offsetedRect_mm).ToCompatibilityRect(), 0, true);
 							var (pdfBuffer, pdfStride) = pdfRenderer.CreateBitmapBuffer();
 							var intersection = new Rect(state.outputSize_mm);
@@ -100,7 +100,7 @@ namespace Print.ImageUtilities
 								pdfBitmapSources.Add(
 									(new Rect(
 										clipRect_mm.X,
-										clipRect_mm.Y,
+										Math.Max(0, targetRect_mm.Top - offset_mm),
 										clipRect_mm.Width,
 										intersection.Height),
 									 BitmapSource.Create(
