@@ -97,6 +97,9 @@ namespace BriroTro
 				if (dictionary.TryGetValue("default", out object defaultValue)) {
 					this.DefaultValue = defaultValue;
 				}
+				else {
+					this.DefaultValue = false;
+				}
 
 				if (dictionary.TryGetValue("negates", out object negates)) {
 					this.Negates = (bool)negates;

@@ -22,7 +22,7 @@ namespace BriroTro
         /// <summary>
         /// Code 0: The document is made on a higher version app, so many of the document's settings can't be interpreted in the current app
         /// In the Main.strings, the keys to use for these messages/suggestions are "documentWasMadeOnHigherVersionApp_message" and "documentWasMadeOnHigherVersionApp_recoverySuggestion".
-        /// Message format provided : $1=minimumAppVersion(String),$2=currentAppVersion(String)
+        /// Recovery suggestion format provided : $1=minimumAppVersion(String),$2=currentAppVersion(String)
         /// </summary>
         public class DocumentWasMadeOnHigherVersionApp : FileReadingError
         {

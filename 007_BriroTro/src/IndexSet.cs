@@ -44,7 +44,7 @@ namespace BriroTro
             }
             else
             {
-                return new IndexRange(Location, Length);
+                return Length > 0 ? new IndexRange(Location, Length) : other;
             }
         }
         public IndexRange? IntersectionRange(IndexRange other) //Guaranteed: both(result.Length >= 1 && this.Length >= 1 && other.Length >= 1)
@@ -72,7 +72,7 @@ namespace BriroTro
         {
             if (otherObject is IndexRange other)
             {
-                var ret = (Location - other.Location) * 100; //Locationの次にLengthで比較する仕様
+                var ret = Location.CompareTo(other.Location); //Locationの次にLengthで比較する仕様
                 if (ret == 0)
                 {
                     ret = Length - other.Length;

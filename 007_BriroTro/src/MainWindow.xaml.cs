@@ -300,8 +300,9 @@ public partial class MainWindow : DocumentsWindow<PrintDocument>
                 var startsPrintAutomatically = Path.GetFileNameWithoutExtension(filePath).EndsWith("_autoprint");
                 try
                 {
-                    // The file is deleted only after a successful load. If loading throws, the
-                    // exception is ignored and the file stays for the next tick.
+                    // LoadImageFromFile presents its own error and does not throw, so a file that
+                    // fails to load is deleted too. Any other error is presented here; a file that
+                    // cannot be deleted stays for the next tick.
                     await document.LoadImageFromFile(filePath, FileAccess.ReadWrite);
                     File.Delete(filePath);
 
@@ -310,8 +311,9 @@ public partial class MainWindow : DocumentsWindow<PrintDocument>
                         await document.Print(1);
                     }
                 }
-                catch
+                catch (Exception error)
                 {
+                    if (document != null) await document.PresentError(error);
                 }
             }
         }

@@ -153,7 +153,7 @@ namespace BriroTro
 
 							var transformGroup = new TransformGroup();
 							if (flips) {
-								transformGroup.Children.Add(new ScaleTransform(-1, 1));
+								transformGroup.Children.Add(new ScaleTransform(-1, 1, renderingBounds.Width / 2, 0));
 							}
 							transformGroup.Children.Add(new RotateTransform(90 * orientation));
 							switch (orientation % 4) {
@@ -210,12 +210,39 @@ namespace BriroTro
 			else if (this._PdfPage != null) {
 				#region AlwaysMonochrome
 				(var bitmapBuffer, int newBytesPerRow) = this._PdfPage.CreateBitmapBuffer(
-					outputBounds_px, destinationRectArray_px,
+					outputBounds_px, flips ? new Rect[0] : destinationRectArray_px,
 					PdfRenderBitmapFormat.Bitmap8Bpp,
 					Colors.White, PdfRenderOptions.LittleCms | PdfRenderOptions.Annotations | PdfRenderOptions.GrayScale,
 					orientation,
 					isCheap
 				);
+
+				// 反転: PDFium は反転しないので、各領域を鏡像の位置に描画し、画像の横方向 (orientation が奇数なら出力の縦方向) に逆順で写す
+				if (flips) {
+					foreach (var destinationRect_px in destinationRectArray_px) {
+						var area = Rect.Intersect(outputBounds_px, destinationRect_px);
+						if (area.IsEmpty || area.Width < 1 || area.Height < 1) continue;
+						var mirroredArea = area;
+						if (orientation % 2 == 0) mirroredArea.X = destinationRect_px.Left + destinationRect_px.Right - area.Right;
+						else mirroredArea.Y = destinationRect_px.Top + destinationRect_px.Bottom - area.Bottom;
+						(var areaBuffer, int areaBytesPerRow) = this._PdfPage.CreateBitmapBuffer(
+							mirroredArea, new[] { destinationRect_px },
+							PdfRenderBitmapFormat.Bitmap8Bpp,
+							Colors.White, PdfRenderOptions.LittleCms | PdfRenderOptions.Annotations | PdfRenderOptions.GrayScale,
+							orientation,
+							isCheap
+						);
+						int areaX = (int)(area.X - outputBounds_px.X), areaY = (int)(area.Y - outputBounds_px.Y);
+						int areaWidth = (int)area.Width, areaHeight = (int)area.Height;
+						for (int y = 0; y < Math.Min(areaHeight, (int)outputBounds_px.Height - areaY); y++) {
+							for (int x = 0; x < Math.Min(areaWidth, (int)outputBounds_px.Width - areaX); x++) {
+								bitmapBuffer[(areaY + y) * newBytesPerRow + areaX + x] = (orientation % 2 == 0)
+									? areaBuffer[y * areaBytesPerRow + areaWidth - 1 - x]
+									: areaBuffer[(areaHeight - 1 - y) * areaBytesPerRow + x];
+							}
+						}
+					}
+				}
 
 				// Gray8 へ埋め込む形でビットマップ化
 				Covert8BitGrayToBw((int)outputBounds_px.Width, (int)outputBounds_px.Height, newBytesPerRow, bitmapBuffer, bitmapConvertionThreshold_byte, bitmapExpansionLevel);

@@ -282,6 +282,9 @@ namespace BriroTro
             try {
                 rects_mm = await ((PrintDocument?)base.DataContext)?.GetSplittedSequenceAreas_mm(isAgain, progress);
             }
+            catch (Exception error) when (error is not OperationCanceledException && base.DataContext is PrintDocument document) {
+                await document.PresentError(error);
+            }
             catch (Exception) {
             }
             this.SequenceSplittingOperationDidEnd(rects_mm, sequenceSplittingIdentifier);

@@ -1192,7 +1192,7 @@ namespace BriroTro
 				string cavasIdentifier=json.canvasIdentifier;
 				if(cavasIdentifier is not null) {
 					//search canvas
-					this.Canvas=descriptor.Canvases.First((someCanvas)=>someCanvas.Identifier==cavasIdentifier);
+					this.Canvas=descriptor.Canvases.FirstOrDefault((someCanvas)=>someCanvas.Identifier==cavasIdentifier)??this.Canvas;
 				}
 			}
 			this.ImageBitmapConvertionThreshold=json.imageBitmapConversionThreshold??0.5f;

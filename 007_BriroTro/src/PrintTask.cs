@@ -56,6 +56,7 @@ namespace BriroTro
 				UsesMaximumBlackXLength = this.UsesMaximumBlackXLength,
 				AdditionalWhitespaceLength_start_mm = this.AdditionalWhitespaceLength_start_mm,
 				AdditionalWhitespaceLength_end_mm = this.AdditionalWhitespaceLength_end_mm,
+				DeviceSettingValues = new Dictionary<string, object>(this.DeviceSettingValues),
 			};
 		}
 

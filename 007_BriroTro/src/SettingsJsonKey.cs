@@ -36,6 +36,9 @@ namespace BriroTro
 				) {
 					return (T)(object)Convert.ToInt32((long)value);
 				}
+				else if (typeof(T) == typeof(double) || typeof(T) == typeof(double?)) {
+					return (T)(object)Convert.ToDouble((long)value);
+				}
 			}
 
 			return (T)value;

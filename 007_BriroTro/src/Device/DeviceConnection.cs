@@ -156,7 +156,7 @@ namespace BriroTro.Device
 
                 status.Insert(0, new StatusElement(StatusElement.ElementKey.dateTime, DateTime.Now.ToString("F")));
 
-                if (succeeded)
+                if (succeeded || error == null) // a cancelled operation reports no error
                 {
                     handler(status.ToArray(), error);
                 }
@@ -209,11 +209,13 @@ namespace BriroTro.Device
                         if (error is DeviceError.NoDevice) { throw error; }
                         else if (error is DeviceError.CouldNotReopen) { throw error; }
                     }
+                    if (loopCount == 29) throw;
                     Sleep(0.5);
                     continue;
                 }
                 catch
                 {
+                    if (loopCount == 29) throw;
                     Sleep(0.5);
                     continue;
                 }
@@ -232,6 +234,7 @@ namespace BriroTro.Device
 
                 Sleep(0.5);
             }
+            throw new DeviceError.ReceivedInvalidData();
         }
 
         public void SendImageColumns(BitmapSource bitmap, Progress progress, ColumnsSendingOption option, int maxBufferCount = 3200)

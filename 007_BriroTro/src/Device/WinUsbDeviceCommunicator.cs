@@ -144,7 +144,7 @@ namespace BriroTro.Device
             // convert to bytes
             while (bytesRemoved > 0)
             {
-                int chunkRead = pipe.Read(readBuffer);
+                int chunkRead = pipe.Read(readBuffer, 0, Math.Min(readBuffer.Length, bytesRemoved));
                 // if sent count is bigger than 0, add sent data to data area
                 if (chunkRead > 0)
                 {

@@ -1886,6 +1886,8 @@ namespace BriroTro.PreviewView
                         }
                         _sequenceViews = views.ToArray();
                     }
+                    for (var x = 0; x < _sequenceViews.Length; x++)
+                        _sequenceViews[x].SourceRect_mm = _splittedImageSourceRects_mm[x];
                     InvalidateArrange();
                 }
             }
