@@ -11,7 +11,7 @@ namespace DocumentKit
             System.Version assemblyVersion = assemblyName.Version;
             List<int> versionNumberList = new List<int>() { assemblyVersion.Major, assemblyVersion.Minor };
             // Unset parts report -1, so they are dropped as well.
-            if (assemblyVersion.Build > 0)
+            if (assemblyVersion.Build > 0 || assemblyVersion.Revision > 0)
             {
                 versionNumberList.Add(assemblyVersion.Build);
             }

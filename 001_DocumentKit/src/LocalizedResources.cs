@@ -81,6 +81,10 @@ namespace DocumentKit
                     .Where((string name) => { return name.StartsWith(nameWithoutExtension + "_"); })
                     .Select((string someLocalizedResourceName) => 
                     { return Path.GetFileNameWithoutExtension(someLocalizedResourceName.Remove(0, nameWithoutExtension.Length + 1)); });
+                if (cultureNames.Count() == 0)
+                {
+                    return null;
+                }
                 string cultureName = _getBestCultureName(cultureNames);
                 return nameWithoutExtension + "_" + cultureName + extension;
             }

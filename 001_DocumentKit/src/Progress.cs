@@ -158,7 +158,7 @@ namespace DocumentKit
                 CancelledLock.EnterReadLock();
                 var r = _isCancelled;
                 CancelledLock.ExitReadLock();
-                return _isCancelled;
+                return r;
             }
         }
         /// <summary>
@@ -169,9 +169,11 @@ namespace DocumentKit
         {
             if (!IsCancelled) {
                     CancelledLock.EnterWriteLock();
+                    var wasCancelled = _isCancelled;
                     _isCancelled = true;
                     CancelledLock.ExitWriteLock();
-                    PropertyDidChangeForKey("IsCancelled");
+                    if (!wasCancelled)
+                        PropertyDidChangeForKey("IsCancelled");
             }
         }
 

@@ -201,8 +201,9 @@ namespace DocumentKit
                     // the same target and key. The new group is then dropped, so quick edits 10 to
                     // 11 to 12 in separate groups undo straight back to 10. LastOperationTime is
                     // updated even on a merge, so a chain keeps merging while each gap stays under
-                    // 0.5 s.
-                    if (!IsUndoing && !IsRedoing)
+                    // 0.5 s. No merge happens while the current state is the saved one, so the
+                    // first edit after a save is its own step and clears the saved flag.
+                    if (!IsUndoing && !IsRedoing && !IsCurrentStateSaved)
                     {
                         if (LastOperationTime.HasValue)                         {
                             if ((now - LastOperationTime.Value).TotalSeconds < 0.5                                     && _currentTopGroup.Operations.Count == 1                                      && UndoGroupsStack.Count > 0)
@@ -296,7 +297,7 @@ namespace DocumentKit
         {
             if (_currentLevel > 0)
             {
-                new Exception("Undo while editing undo manager.");
+                throw new Exception("Undo while editing undo manager.");
             }
             if (UndoGroupsStack.Count > 0)
             {
@@ -328,7 +329,7 @@ namespace DocumentKit
         {
             if (_currentLevel > 0)
             {
-                new Exception("Redo while editing undo manager.");
+                throw new Exception("Redo while editing undo manager.");
             }
             if (RedoGroupsStack.Count > 0)
             {

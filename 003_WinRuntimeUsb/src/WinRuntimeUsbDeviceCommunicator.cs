@@ -31,7 +31,7 @@ namespace WinRuntimeUsb
       {
         throw new PipeError.MultipleDevicesFound();
       }
-      var usbDevice = await UsbDevice.FromIdAsync(collection[0].Id);
+      var usbDevice = await UsbDevice.FromIdAsync(collection[0].Id) ?? throw new PipeError.NoDevice(); // Null when the device is busy or access is denied.
       return new WinRuntimeUsbDeviceCommunicationContext(usbDevice);
     }
   }

@@ -15,8 +15,9 @@ static class SerialPortUtility {
 	public static extern bool SetCommMask(Microsoft.Win32.SafeHandles.SafeFileHandle hFile, int dwEvtMask);
 
 	public static IEnumerable<string> GetPreferredSerialPortNames(string[] deviceNames) {
-		var serialPortClass = new ManagementClass("Win32_SerialPort");
-		foreach (ManagementBaseObject info in serialPortClass.GetInstances()) {
+		using var serialPortClass = new ManagementClass("Win32_SerialPort");
+		using var serialPorts = serialPortClass.GetInstances();
+		foreach (ManagementBaseObject info in serialPorts) {
 			var deviceID = info.GetPropertyValue("DeviceID") as string;
 			if (deviceID != null) {
 				var name = info.GetPropertyValue("Name") as string;
@@ -26,8 +27,9 @@ static class SerialPortUtility {
 			}
 		}
 
-		var pnpEntityClass = new ManagementClass("Win32_PnPEntity");
-		foreach (ManagementBaseObject obj in pnpEntityClass.GetInstances()) {
+		using var pnpEntityClass = new ManagementClass("Win32_PnPEntity");
+		using var pnpEntities = pnpEntityClass.GetInstances();
+		foreach (ManagementBaseObject obj in pnpEntities) {
 			var name = obj.GetPropertyValue("Name") as string;
 			if (name != null && deviceNames.Any(name.StartsWith)) {
 				var regex = new Regex(@"^(.+) \((COM[0-9]+)\)$");
