@@ -21,7 +21,7 @@ namespace DocumentKit
     public class UndoManager : INotifyPropertyChanged_Plus
     {
         /// <summary>
-        /// Depth of open groups. At 0 no group is open and registrations are ignored.
+        /// Depth of open groups. At 0 no group is open and a registration throws.
         /// </summary>
         private int _currentLevel;
 
@@ -67,8 +67,7 @@ namespace DocumentKit
         {
             if (disableLevel <= 0) {
                 if (_currentLevel == 0) {
-                    new Exception("No group for register undo operation.");
-                    return;
+                    throw new Exception("No group for register undo operation.");
                 }
                 // If the group's most recent operation is for the same target and key, the new one
                 // is dropped, so consecutive changes keep the earliest old value. Setting X from 1
@@ -107,8 +106,7 @@ namespace DocumentKit
         {
             if (disableLevel <= 0) {
                 if (_currentLevel == 0) {
-                    new Exception("No group for register undo operation.");
-                    return;
+                    throw new Exception("No group for register undo operation.");
                 }
                 var operationGuid = new ActionUndoOperation( action,isHeavy);
                 if (IsUndoing)
@@ -186,8 +184,7 @@ namespace DocumentKit
 
         private void EndGrouping() {
             if (_currentLevel == 0) {
-                new Exception("UndoManager: Too many close operations!");
-                return;
+                throw new Exception("UndoManager: Too many close operations!");
             }
             // Only closing the outermost group finishes the step; inner closes just lower the
             // depth. An empty group is thrown away without touching the stacks.
@@ -359,7 +356,7 @@ namespace DocumentKit
         {
             if (_currentLevel > 0)
             {
-                new Exception("Clear while editing undo manager.");
+                throw new Exception("Clear while editing undo manager.");
             }
             UndoGroupsStack.Clear();
             PropertyDidChangeForKey("UndoMenuTitle");
