@@ -180,9 +180,11 @@ namespace Essential
         public void Cancel() {
             if (!IsCancelled) {
                 CancelledLock.EnterWriteLock();
+                var wasCancelled = _isCancelled;
                 _isCancelled = true;
                 CancelledLock.ExitWriteLock();
-                PropertyDidChangeForKey("IsCancelled");
+                if (!wasCancelled)
+                    PropertyDidChangeForKey("IsCancelled");
             }
         }
 

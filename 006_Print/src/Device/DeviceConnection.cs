@@ -111,6 +111,7 @@ public abstract class DeviceConnection(DeviceDescriptor deviceDescriptor, Transp
 			}
 			catch
 			{
+				if (tryCount == 29) throw;
 				await Task.Delay(500);
 				++tryCount;
 				continue;
