@@ -571,7 +571,7 @@ namespace DocumentKit
                     {
                         for (var i = oldIndex; i < oldIndex + newItems.Length; i++)
                         {
-                            collection.RemoveAt(i);
+                            collection.RemoveAt(oldIndex);
                         }
                         foreach (var item in oldItems.Reverse())
                         {

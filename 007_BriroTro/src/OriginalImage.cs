@@ -60,6 +60,7 @@ namespace BriroTro
 						pdfPage = pdfDocument.GetPage(0);
 					}
 					catch {
+						pdfDocument.Dispose();
 						throw new Exception("Couldn't get PDF page.");
 					}
 
@@ -69,6 +70,8 @@ namespace BriroTro
 					imageSize_mm.Height = Math.Round(imageSize_mm.Height * 10) / 10;
 
 					if (imageSize_mm.Width < 1 || imageSize_mm.Height < 1) {
+						pdfPage.Dispose();
+						pdfDocument.Dispose();
 						throw new Exception("Image size is too small.");
 					}
 
@@ -76,6 +79,7 @@ namespace BriroTro
 					this.Size_mm = imageSize_mm;
 					this.Size_px = null;
 					this._PdfPage = pdfPage;
+					this._PdfDocument = pdfDocument;
 					this.Data = data;
 					this.IsVectorImage = true;
 				}
@@ -86,6 +90,7 @@ namespace BriroTro
 		}
 
 		private PdfPage? _PdfPage;
+		private PdfDocument? _PdfDocument;
 		private BitmapImage? _bitmapImage;
 		private bool _isDisposed;
 
@@ -94,6 +99,7 @@ namespace BriroTro
 			if (!this._isDisposed) {
 				if (disposing) {
 					this._PdfPage?.Dispose();
+					this._PdfDocument?.Dispose();
 				}
 				this._isDisposed = true;
 			}
