@@ -150,7 +150,7 @@ public class AdvancedWindow : Window, IDialogParent {
         return (
             ProgressKeyPaths
             .Select((string keyPath) => {
-                return (object?)ReflectorUtil.GetObjectForKeyPath(this, keyPath);
+                return ReflectorUtil.GetObjectForKeyPath(this, keyPath);
             })
             .OfType<Progress>()
             .FirstOrDefault()

@@ -81,7 +81,7 @@ public class DocumentApp : Application {
                     int deltaMilliseconds = 200;
                     int waitingMilliseconds = 0;
                     while (File.Exists(configurationFilepath)) {
-                        Thread.Sleep((int)(deltaMilliseconds)); // NOTE: It is necessary.
+                        Thread.Sleep(deltaMilliseconds); // NOTE: It is necessary.
                         waitingMilliseconds += deltaMilliseconds;
                         if (waitingMilliseconds > maxMilliseconds) {
                             break;
