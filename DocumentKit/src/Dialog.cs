@@ -141,8 +141,7 @@ public class Dialog : DependencyObject, IAlertParent, IProgressDisplayer {
         // A new array is assigned instead of changing the old one, so the dependency property sees
         // a different value and raises the change that observers rely on.
         DisplayingAlertInfos = DisplayingAlertInfos.Append(info).ToArray();
-        var resultButton = await info.Item2.Task;
-        return resultButton;
+        return await info.Item2.Task;
     }
 
     /// <summary>

@@ -130,8 +130,7 @@ public class DocumentApp : Application {
                     // Every argument that names an existing file is stored, so the last such file
                     // wins.
                     if (File.Exists(argument)) {
-                        var filepath = argument;
-                        Properties[StartupKeys.StartupDoubleClickedDocumentFilePath] = filepath;
+                        Properties[StartupKeys.StartupDoubleClickedDocumentFilePath] = argument;
                     }
                 }
             }
@@ -197,8 +196,7 @@ public class DocumentApp : Application {
                     var text = File.ReadAllText(filePath);
                     File.Delete(filePath);
                     if (File.Exists(text)) {
-                        var filepath = text;
-                        (Windows.OfType<IDocumentOpenable>().FirstOrDefault())?.OpenFiles(new[] { filepath });
+                        (Windows.OfType<IDocumentOpenable>().FirstOrDefault())?.OpenFiles(new[] { text });
                     }
                 }
             }
