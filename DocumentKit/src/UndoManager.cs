@@ -108,12 +108,12 @@ namespace DocumentKit
                 if (_currentLevel == 0) {
                     throw new Exception("No group for register undo operation.");
                 }
-                var operationGuid = new ActionUndoOperation( action,isHeavy);
+                var operation = new ActionUndoOperation( action,isHeavy);
                 if (IsUndoing)
                 {
                     var pushBack = _currentTopGroup.Operations.ToArray();
                     _currentTopGroup.Operations.Clear();
-                    _currentTopGroup.Operations.Push(operationGuid);
+                    _currentTopGroup.Operations.Push(operation);
                     foreach (var op in pushBack.Reverse())
                     {
                         _currentTopGroup.Operations.Push(op);
@@ -121,7 +121,7 @@ namespace DocumentKit
                 }
                 else
                 {
-                    _currentTopGroup.Operations.Push(operationGuid);
+                    _currentTopGroup.Operations.Push(operation);
                 }
             }
         }
