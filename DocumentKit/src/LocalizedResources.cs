@@ -43,10 +43,10 @@ namespace DocumentKit
                     }
                 }
             }
-            System.Collections.Generic.IEnumerable<string> englishCaltureNames = supportedCultureNames.Where((string caltureName) => { return caltureName.StartsWith("en"); });
-            if (englishCaltureNames.Count() > 0)
+            System.Collections.Generic.IEnumerable<string> englishCultureNames = supportedCultureNames.Where((string cultureName) => { return cultureName.StartsWith("en"); });
+            if (englishCultureNames.Count() > 0)
             {
-                return englishCaltureNames.First();
+                return englishCultureNames.First();
             }
             return supportedCultureNames.First();
         }
