@@ -48,12 +48,12 @@ public static class DpiWpf
 	}
 
 	public static Size GetSize_mm( this BitmapSource self ) {
-		double V( int value_px, double dpi ) {
+		double PxToMm( int value_px, double dpi ) {
 			return new Dpi( dpi ).ImagePxToMm( value_px, round: true );
 		}
 		return new Size(
-				V( self.PixelWidth,  self.DpiX ),
-				V( self.PixelHeight, self.DpiY )
+				PxToMm( self.PixelWidth,  self.DpiX ),
+				PxToMm( self.PixelHeight, self.DpiY )
 		);
 	}
 }
