@@ -49,7 +49,6 @@ namespace Essential {
 
 		public static Func<ApplicationType> MakeDefault =
 			() => {
-				var thisAssembly = System.Reflection.Assembly.GetExecutingAssembly();
 				return (ApplicationType)System.Text.Json.JsonSerializer.Deserialize(DefaultJson, DeserializedClass, new System.Text.Json.JsonSerializerOptions { AllowTrailingCommas = true });
 			};
 

@@ -206,9 +206,7 @@ namespace Essential
             PropertyDidChangeForKey("Alert");
             PropertyDidChangeForKey("DisplayingAlertInfos");
 
-            var button = await alertInfo.TaskCompletionSource.Task;
-
-            return button;
+            return await alertInfo.TaskCompletionSource.Task;
         }
 
         public void DismissAlert(Alert alert, Alert.Button button)
