@@ -130,10 +130,10 @@ public class UndoManager : INotifyPropertyChanged_Plus
 			var undoOperation = new PropertyUndoOperation<Target>(target, propertyKey, isHeavy);
 			if (IsUndoing)
 			{
-				var currentTopGroup = _currentTopGroup.Operations.ToArray();
+				var currentOperations = _currentTopGroup.Operations.ToArray();
 				_currentTopGroup.Operations.Clear();
 				_currentTopGroup.Operations.Push(undoOperation);
-				foreach (var operation in currentTopGroup.Reverse())
+				foreach (var operation in currentOperations.Reverse())
 				{
 					_currentTopGroup.Operations.Push(operation);
 				}
@@ -162,10 +162,10 @@ public class UndoManager : INotifyPropertyChanged_Plus
 			var undoOperation = new ActionUndoOperation(reverseAction, isHeavy);
 			if (IsUndoing)
 			{
-				var currentTopGroup = _currentTopGroup.Operations.ToArray();
+				var currentOperations = _currentTopGroup.Operations.ToArray();
 				_currentTopGroup.Operations.Clear();
 				_currentTopGroup.Operations.Push(undoOperation);
-				foreach (var operation in currentTopGroup.Reverse())
+				foreach (var operation in currentOperations.Reverse())
 				{
 					_currentTopGroup.Operations.Push(operation);
 				}

@@ -19,8 +19,8 @@ namespace Essential.UndoManager_private
         public bool IsHeavy { get; private set; }
 
         public void CloseGroup() {
-            foreach(var o in Operations) {
-                if (o.IsHeavy) {
+            foreach(var operation in Operations) {
+                if (operation.IsHeavy) {
                     IsHeavy = true;
                     return;
                 }
