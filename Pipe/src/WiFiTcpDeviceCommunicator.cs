@@ -32,8 +32,6 @@ public class WiFiTcpDeviceCommunicationContext : ReopenableDeviceCommunicationCo
 	}
 
 	static Func<StreamDeviceCommunicationContext<NetworkStream>, Task<StreamDeviceCommunicationContext<NetworkStream>>> MakeReopenHandler(int port, string ipAddress) {
-		var Address = ipAddress;
-		_ = port;
 		return new(async (StreamDeviceCommunicationContext<NetworkStream> old) => {
 			if (old != null) {
 				await old.DisposeAsync();
@@ -47,7 +45,7 @@ public class WiFiTcpDeviceCommunicationContext : ReopenableDeviceCommunicationCo
 					NoDelay = true
 				};
 				client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
-				await client.ConnectAsync(Address, port);
+				await client.ConnectAsync(ipAddress, port);
 				stream = client.GetStream();
 				return new StreamDeviceCommunicationContext<NetworkStream>(stream, client) {
 					SendBufferSize = client.SendBufferSize,
