@@ -44,7 +44,7 @@ public class WiFiTcpDeviceCommunicationContext : ReopenableDeviceCommunicationCo
 					SendTimeout = 5000,
 					NoDelay = true
 				};
-				client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
+				client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 				await client.ConnectAsync(ipAddress, port);
 				stream = client.GetStream();
 				return new StreamDeviceCommunicationContext<NetworkStream>(stream, client) {
