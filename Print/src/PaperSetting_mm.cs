@@ -1,5 +1,0 @@
-using Print.Device;
-using System.Collections.Immutable;
-using System.Windows;
-
-namespace Print;
