@@ -215,15 +215,15 @@ namespace Print
 					if( imageRepeatYCountIn1Pass >= 1 )
 					{
 						var pass = 0;
-						var remainingImageRepatYCount = drawingOptions.ImageRepeatYCount;
-						while( remainingImageRepatYCount > 0 )
+						var remainingImageRepeatYCount = drawingOptions.ImageRepeatYCount;
+						while( remainingImageRepeatYCount > 0 )
 						{
 							if( progress?.IsCancelled == true )
 							{
 								break;
 							}
 
-							int imageRepeatYCountInThisPass = Math.Min( remainingImageRepatYCount, (int)( Math.Floor( imageRepeatYCountIn1Pass ) ) );
+							int imageRepeatYCountInThisPass = Math.Min( remainingImageRepeatYCount, (int)( Math.Floor( imageRepeatYCountIn1Pass ) ) );
 							var allImageAreaHeightInThisPass_px = (imageSizeForDisplay_px.Height * imageRepeatYCountInThisPass) + (imageRepeatMargin_px.y * (imageRepeatYCountInThisPass - 1));
 
 							int absoluteImageOffsetY_px;
@@ -322,7 +322,7 @@ namespace Print
 									return bitmapInfo;
 								} ) );
 
-							remainingImageRepatYCount -= imageRepeatYCountInThisPass;
+							remainingImageRepeatYCount -= imageRepeatYCountInThisPass;
 							pass++;
 						}
 						throwIfCancelled();
@@ -353,7 +353,7 @@ namespace Print
 									(drawingOptions.ImageBitmapConvertionThreshold, drawingOptions.ImageBitmapExpansionLevel),
 									false );
 
-								var existingExistingHeightPixels = new IndexSet();
+								var existingHeightPixels = new IndexSet();
 
 								int lastWidth = (int)( sourceStrideBitmap.PixelWidth * sourceStrideBitmap.Format.BitsPerPixel / 8 );
 								var pixelByteBuffer = new byte[lastWidth];
@@ -371,7 +371,7 @@ namespace Print
 										{
 											if( pixelByteBuffer[x] <= bitmapConversionThreshold_255 )
 											{
-												existingExistingHeightPixels.AddIndex( imageYFromTop_px );
+												existingHeightPixels.AddIndex( imageYFromTop_px );
 												break;
 											}
 											else
@@ -382,7 +382,7 @@ namespace Print
 										continue;
 									}
 								}
-								return existingExistingHeightPixels;
+								return existingHeightPixels;
 							} );
 						}
 
@@ -398,10 +398,10 @@ namespace Print
 								strideHeightPerTask_px = (int)( imageSizeForDisplay_px.Height );
 							}
 
-							foreach( var existingExistingHeightPixel in await Task.WhenAll(
+							foreach( var existingHeightPixel in await Task.WhenAll(
 								Enumerable.Range( 0, exNeedableCount ).Select( createElementSetPoweringEachPixel_px ) ) )
 							{
-								nonwhiteYOriginsInImage_px.FormUnion( existingExistingHeightPixel );
+								nonwhiteYOriginsInImage_px.FormUnion( existingHeightPixel );
 							}
 						}
 						throwIfCancelled();

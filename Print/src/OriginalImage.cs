@@ -384,7 +384,7 @@ public class OriginalImage: Component
             if (blackWhiteConversion is { } conversion)
             {
                 var bitmapConvertionThreshold_byte = (byte)(255.0 * conversion.bitmapConvertionThreshold);
-                Covert8BitGrayToBw(width_px: width_px, height_px: height_px, stride: stride, grayBitmapBuffer, bitmapConvertionThreshold_byte, conversion.bitmapExpansionLevel);
+                Convert8BitGrayToBw(width_px: width_px, height_px: height_px, stride: stride, grayBitmapBuffer, bitmapConvertionThreshold_byte, conversion.bitmapExpansionLevel);
             }
         }
 
@@ -408,7 +408,7 @@ public class OriginalImage: Component
         throw new Exception("Invalid image");
     }
 
-    public void Covert8BitGrayToBw(int width_px, int height_px, int stride, byte[] bitmapBuffer, byte bitmapConvertionThreshold_byte, int bitmapExpansionLevel = 0)
+    public void Convert8BitGrayToBw(int width_px, int height_px, int stride, byte[] bitmapBuffer, byte bitmapConvertionThreshold_byte, int bitmapExpansionLevel = 0)
     {
         if (bitmapExpansionLevel == 0)
         {

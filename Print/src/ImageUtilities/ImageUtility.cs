@@ -124,11 +124,11 @@ namespace Print.ImageUtilities
 									{
 										drawingContext.DrawImage(bitmapSource, rect_mm);
 									}
-									foreach (var (targetRect_mm, clibRect_mm, bitmap) in state.bitmaps)
+									foreach (var (targetRect_mm, clipRect_mm, bitmap) in state.bitmaps)
 									{
 										var offsetedTargetRect_mm = targetRect_mm;
 										offsetedTargetRect_mm.Offset(0, -offset_mm);
-										var offsetedClipRect_mm = clibRect_mm;
+										var offsetedClipRect_mm = clipRect_mm;
 										offsetedClipRect_mm.Offset(0, -offset_mm);
 										drawingContext.PushClip(new RectangleGeometry(offsetedClipRect_mm));
 										drawingContext.DrawImage(bitmap, offsetedTargetRect_mm);
