@@ -21,7 +21,7 @@ namespace Print
 
 			await Task.Yield();
 
-			var tpl = thisDevice.DeviceDescriptor;
+			var deviceDescriptor = thisDevice.DeviceDescriptor;
 			var isCancelled = progress.IsCancelled;
 
 			if( isRapidlyRepeated && !isCancelled )
@@ -42,7 +42,7 @@ namespace Print
 				return infos.Select( delegate ( XYBitmapInfo_px info )
 				{
 					var sourceBounds = info.SourceRect_px;
-					var bounds = DpiWpf.ImagePxToMm( tpl.Dpi, sourceBounds, true );
+					var bounds = DpiWpf.ImagePxToMm( deviceDescriptor.Dpi, sourceBounds, true );
 
 					return bounds;
 				} );
@@ -647,17 +647,17 @@ namespace Print
 
 						List<(int, XYBitmapInfo_px)> infos = new List<(int, XYBitmapInfo_px)>();
 						{
-							var remainingImageRepatYCount = 0;
-							while( remainingImageRepatYCount < parallelActions.Count )
+							var performedActionCount = 0;
+							while( performedActionCount < parallelActions.Count )
 							{
 								throwIfCancelled();
 
-								var strideActions = parallelActions.Skip( remainingImageRepatYCount ).Take( 3 )
+								var strideActions = parallelActions.Skip( performedActionCount ).Take( 3 )
 									.Select( a => Task.Run( a ) )
 									.ToArray();
 								infos.AddRange( ( await Task.WhenAll( strideActions ) ).SelectMany( a => a ?? Array.Empty<(int clipOriginY_px, XYBitmapInfo_px info)>() ).OfType<(int clipOriginY_px, XYBitmapInfo_px info)>() );
 
-								remainingImageRepatYCount += strideActions.Length;
+								performedActionCount += strideActions.Length;
 							}
 							throwIfCancelled();
 						}
