@@ -272,8 +272,7 @@ public partial class DeviceDescriptor : IEquatable<DeviceDescriptor>
 				PrintVerb.Print => "Print",
 				PrintVerb.ScreenMaking => "ScreenMaking",
 			};
-			var localizedMessage = localizableTable["PrintProgress_title_" + verbName];
-			return localizedMessage;
+			return localizableTable["PrintProgress_title_" + verbName];
 		}
 	}
 	// プリントボタンのタイトル

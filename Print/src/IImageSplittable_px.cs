@@ -42,9 +42,7 @@ namespace Print
 				return infos.Select( delegate ( XYBitmapInfo_px info )
 				{
 					var sourceBounds = info.SourceRect_px;
-					var bounds = DpiWpf.ImagePxToMm( deviceDescriptor.Dpi, sourceBounds, true );
-
-					return bounds;
+					return DpiWpf.ImagePxToMm( deviceDescriptor.Dpi, sourceBounds, true );
 				} );
 			}
 			catch( OperationCanceledException )
@@ -61,8 +59,7 @@ namespace Print
 		{
 			var thisDevice = (DeviceConnection)this;
 
-			var tpl = thisDevice.DeviceDescriptor;
-			DeviceDescriptor? deviceDescriptor = tpl;
+			DeviceDescriptor? deviceDescriptor = thisDevice.DeviceDescriptor;
 			if( deviceDescriptor == null )
 			{
 				throw new NoDeviceModelInDocument();
@@ -101,7 +98,7 @@ namespace Print
 
 			var imageSplitInfo = deviceDescriptor.AdditionalInfos.GetValueOrDefault<ImageSplitDeviceInfo>();
 
-			var dpi = tpl.Dpi;
+			var dpi = deviceDescriptor.Dpi;
 			var imageOffsetBase = drawingOptions.ImageOffsetBase;
 			Size printableAreaSize_px = DpiWpf.MmToImagePx( dpi, printCanvas.Size_mm );
 			Point imageOffset_px = DpiWpf.MmToImagePx( dpi, drawingOptions.ImageOffset_mm );
@@ -318,8 +315,7 @@ namespace Print
 								{
 									var extensionInfo = extendImageForAdditionalWhitespaces( headOffset_px.Item1 + horizontalBitmapInfo.Item1, horizontalBitmapInfo.Item2 );
 
-									var bitmapInfo = new XYBitmapInfo_px( new Point( extensionInfo.Item1, headY_px ), extensionInfo.Item2, new IndexRange( absoluteImageOffsetY_px, (int)( allImageAreaHeightInThisPass_px ) ), 1, 0 );
-									return bitmapInfo;
+									return new XYBitmapInfo_px( new Point( extensionInfo.Item1, headY_px ), extensionInfo.Item2, new IndexRange( absoluteImageOffsetY_px, (int)( allImageAreaHeightInThisPass_px ) ), 1, 0 );
 								} ) );
 
 							remainingImageRepeatYCount -= imageRepeatYCountInThisPass;
@@ -444,10 +440,8 @@ namespace Print
 									/// </summary>
 									int clipOriginY_px;
 									{
-										int _yOrigin;
 										var clipOriginYRange = nonwhiteYOrigins.GetRanges().First();
-										_yOrigin = (clipOriginYRange.MinIndex!).Value;
-										clipOriginY_px = _yOrigin;
+										clipOriginY_px = (clipOriginYRange.MinIndex!).Value;
 									}
 
 									var partYRanges_px = new List<IndexRange>();
@@ -466,9 +460,7 @@ namespace Print
 												yield return (clipOriginY_px, partYRanges_px.ToArray());
 												partYRanges_px.Clear();
 
-												int _yOrigin;
-												_yOrigin = (nonwhiteYRange_px.MinIndex!).Value;
-												clipOriginY_px = _yOrigin;
+												clipOriginY_px = (nonwhiteYRange_px.MinIndex!).Value;
 												partYRanges_px.Add( nonwhiteYRange_px );
 											}
 											else
@@ -479,9 +471,7 @@ namespace Print
 													yield return (clipOriginY_px, partYRanges_px.ToArray());
 													partYRanges_px.Clear();
 
-													int _yOrigin;
-													_yOrigin = (nonwhiteYRange_px.MinIndex!).Value;
-													clipOriginY_px = _yOrigin;
+													clipOriginY_px = (nonwhiteYRange_px.MinIndex!).Value;
 												}
 												else
 												{
@@ -497,9 +487,7 @@ namespace Print
 														yield return (clipOriginY_px, partYRanges_px.ToArray());
 														partYRanges_px.Clear();
 
-														int _yOrigin;
-														_yOrigin = (nonwhiteYRange_px.MinIndex!).Value;
-														clipOriginY_px = _yOrigin;
+														clipOriginY_px = (nonwhiteYRange_px.MinIndex!).Value;
 													}
 												}
 

@@ -27,8 +27,7 @@ public abstract class DeviceConnection(DeviceDescriptor deviceDescriptor, Transp
 	public virtual async Task<DeviceCommunicationContext> OpenDevice(Essential.Progress progress)
 	{
 		await Task.Delay(300);
-		var communicationContext = await Communicator.Open(progress);
-		return communicationContext;
+		return await Communicator.Open(progress);
 	}
 
 	public async Task<IStatusElement[]> GetStatus(Essential.Progress progress)
