@@ -206,7 +206,7 @@ namespace Print
 				List<XYBitmapInfo_px> bitmapInfos = new List<XYBitmapInfo_px>();
 				Rect canvasBounds = new Rect( outputImageSize_px );
 
-				double imageRepeatYCountIn1Pass = (double)( outputImageSize_px.Height + imageRepeatMargin_px.y ) / (double)( imageSizeForDisplay_px.Height + imageRepeatMargin_px.y );
+				double imageRepeatYCountIn1Pass = ( outputImageSize_px.Height + imageRepeatMargin_px.y ) / ( imageSizeForDisplay_px.Height + imageRepeatMargin_px.y );
 				if( imageSplitInfo.canMoveHeadYPosition )
 				{
 					if( imageRepeatYCountIn1Pass >= 1 )
@@ -351,7 +351,7 @@ namespace Print
 
 								var existingHeightPixels = new IndexSet();
 
-								int lastWidth = (int)( sourceStrideBitmap.PixelWidth * sourceStrideBitmap.Format.BitsPerPixel / 8 );
+								int lastWidth = sourceStrideBitmap.PixelWidth * sourceStrideBitmap.Format.BitsPerPixel / 8;
 								var pixelByteBuffer = new byte[lastWidth];
 								for( var y = 0; y < strideHeightPerTask_px; y++ )
 								{
@@ -728,7 +728,7 @@ namespace Print
 						{
 							if( stream != null )
 							{
-								( (System.IDisposable)stream ).Dispose();
+								stream.Dispose();
 							}
 						}
 					}
