@@ -1100,8 +1100,8 @@ namespace BriroTro
 		private byte[] SettingsJsonData {
 			get {
 				JsonElement? deviceSettingElm=null;
-				if(this._currentDeviceSetting?.DictionaryForDocumentSaving is {} distToSave) {
-					deviceSettingElm=distToSave.MakeJsonElement(new JsonSerializerOptions {
+				if(this._currentDeviceSetting?.DictionaryForDocumentSaving is {} dictToSave) {
+					deviceSettingElm=dictToSave.MakeJsonElement(new JsonSerializerOptions {
 						IgnoreNullValues=true,
 					});
 				}
@@ -1189,10 +1189,10 @@ namespace BriroTro
 				else {
 					ImageOffsetBase=this.DeviceDescriptor.AllowedOffsetBases.FirstOrDefault();
 				}
-				string cavasIdentifier=json.canvasIdentifier;
-				if(cavasIdentifier is not null) {
+				string canvasIdentifier=json.canvasIdentifier;
+				if(canvasIdentifier is not null) {
 					//search canvas
-					this.Canvas=descriptor.Canvases.FirstOrDefault((someCanvas)=>someCanvas.Identifier==cavasIdentifier)??this.Canvas;
+					this.Canvas=descriptor.Canvases.FirstOrDefault((someCanvas)=>someCanvas.Identifier==canvasIdentifier)??this.Canvas;
 				}
 			}
 			this.ImageBitmapConvertionThreshold=json.imageBitmapConversionThreshold??0.5f;

@@ -1171,7 +1171,7 @@ namespace BriroTro.PreviewView
 			public double MinX, MinY, MaxX, MaxY;
 		}
 
-		private _RangeRect VisibleCanvasGridRea_mm
+		private _RangeRect VisibleCanvasGridArea_mm
 		{
 			get
 			{
@@ -1224,7 +1224,7 @@ namespace BriroTro.PreviewView
         {
             if (_translation_fixedAxis != TranslationFixedAxis.X)
             {
-                var range = VisibleCanvasGridRea_mm;
+                var range = VisibleCanvasGridArea_mm;
                 for (double x = range.MinX; x <= range.MaxX; x += 5)
                 {
                     if (x % 50 == 0)
@@ -1241,7 +1241,7 @@ namespace BriroTro.PreviewView
         {
             if (_translation_fixedAxis != TranslationFixedAxis.Y)
             {
-                var range = VisibleCanvasGridRea_mm;
+                var range = VisibleCanvasGridArea_mm;
                 for (double y = range.MinY; y <= range.MaxY; y += 5)
                 {
                     if (y % 50 == 0)

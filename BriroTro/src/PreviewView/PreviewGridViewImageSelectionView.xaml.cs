@@ -62,7 +62,7 @@ namespace BriroTro.PreviewView {
 		}
 
 		/// <summary>
-		/// Has no change callback, so each place that sets it calls UpdateThumbsVisibillity itself.
+		/// Has no change callback, so each place that sets it calls UpdateThumbsVisibility itself.
 		/// </summary>
 		public static readonly DependencyProperty IsManipulationActiveProperty = DependencyProperty.Register("IsManipulationActive", typeof(bool), typeof(PreviewGridViewImageSelectionView), new PropertyMetadata(false));
 		public bool IsManipulationActive
@@ -83,7 +83,7 @@ namespace BriroTro.PreviewView {
 		/// so all eight are hidden. ImageThumb is not in the array, so the frame itself always
 		/// stays visible.
 		/// </summary>
-		private void UpdateThumbsVisibillity() {
+		private void UpdateThumbsVisibility() {
 			var activeThumbsVisualElements = new List<Thumb>();
 			var allThumbsVisualElements = new Thumb[] { this.TopLeftThumb, this.TopMiddleThumb, this.TopRightThumb, this.LeftThumb, this.RightThumb, this.BottomLeftThumb, this.BottomMiddleThumb, this.BottomRightThumb };
 			if (!this.IsManipulationActive) {
@@ -159,7 +159,7 @@ namespace BriroTro.PreviewView {
 		}
 
 		static private void ImageOffsetBasePropertyChanged(DependencyObject _this, DependencyPropertyChangedEventArgs e) {
-			(_this as PreviewGridViewImageSelectionView).UpdateThumbsVisibillity();
+			(_this as PreviewGridViewImageSelectionView).UpdateThumbsVisibility();
 		}
 
 		/// <summary>
@@ -232,7 +232,7 @@ namespace BriroTro.PreviewView {
 			this.IsSelected = true;
 			this.Focus();
 			this.IsManipulationActive = true;
-			this.UpdateThumbsVisibillity();
+			this.UpdateThumbsVisibility();
 			e.Handled = true;
 			this.ImageManipulationStarted?.Invoke(this, e);
 		}
@@ -250,7 +250,7 @@ namespace BriroTro.PreviewView {
 		/// </summary>
 		private void UserControl_ManipulationCompleted(object sender, ManipulationCompletedEventArgs e) {
 			this.IsManipulationActive = false;
-			this.UpdateThumbsVisibillity();
+			this.UpdateThumbsVisibility();
 			e.Handled = true;
 			this.ImageManipulationEnded?.Invoke(this, e);
 		}
