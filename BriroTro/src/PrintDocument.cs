@@ -1145,13 +1145,13 @@ namespace BriroTro
 			var jsonObject=JsonSerializer.Deserialize<JsonElement>(jsonString,new JsonSerializerOptions {
 				DefaultIgnoreCondition=System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull,
 			});
-			string imageFilePath="";
-			imageFilePath=jsonObject.TryGetProperty("minimumApplicationVersion",out var minimumApplicationVersion)?minimumApplicationVersion.GetString():null;
-			if(!string.IsNullOrEmpty(imageFilePath)) {
+			string minimumAppVersion="";
+			minimumAppVersion=jsonObject.TryGetProperty("minimumApplicationVersion",out var minimumApplicationVersion)?minimumApplicationVersion.GetString():null;
+			if(!string.IsNullOrEmpty(minimumAppVersion)) {
 				var appVersion=Assembly.GetExecutingAssembly().GetName().Version;
 				var versionPattern=@"^([0-9]+)\.([0-9]+)$";
 				var versionRegex=new Regex(versionPattern);
-				var versionMatch=versionRegex.Match(imageFilePath);
+				var versionMatch=versionRegex.Match(minimumAppVersion);
 				if(versionMatch.Success) {
 					Version docVersion=null;
 					try {
@@ -1165,7 +1165,7 @@ namespace BriroTro
 					}
 					if(docVersion is not null && appVersion<docVersion) {
 						//show error with document's version
-						throw new FileReadingError.DocumentWasMadeOnHigherVersionApp(imageFilePath,appVersion.ToString());
+						throw new FileReadingError.DocumentWasMadeOnHigherVersionApp(minimumAppVersion,appVersion.ToString());
 					}
 				}
 			}
