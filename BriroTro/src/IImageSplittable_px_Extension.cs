@@ -164,18 +164,18 @@ namespace BriroTro
                 headOffset_px.Item1 = 0;
             }
 
-            int tmp = (int)(headOffset_px.Item1
+            int rightSideHeadX = (int)(headOffset_px.Item1
                 + outputImageSize_px.Width
                 - (deviceDescriptor.HeadPrintsImageFromRight ? overflownInset_px.Right : overflownInset_px.Left));
-            if (tmp >= printableAreaSize_px.Width)
+            if (rightSideHeadX >= printableAreaSize_px.Width)
             {
                 if (deviceDescriptor.HeadPrintsImageFromRight)
                 {
-                    overflownInset_px.Left += tmp - (int)printableAreaSize_px.Width;
+                    overflownInset_px.Left += rightSideHeadX - (int)printableAreaSize_px.Width;
                 }
                 else
                 {
-                    overflownInset_px.Right += tmp - (int)printableAreaSize_px.Width;
+                    overflownInset_px.Right += rightSideHeadX - (int)printableAreaSize_px.Width;
                 }
             }
             if (outputImageSize_px.Width > overflownInset_px.Left + overflownInset_px.Right)

@@ -16,10 +16,10 @@ namespace BriroTro.PreviewView {
         public static AnimationContext CurrentContext;
 
         static void _performHandlerWithContext( Action<AnimationContext> handler, AnimationContext context ) {
-            var bk = CurrentContext;
+            var previousContext = CurrentContext;
             CurrentContext = context;
             handler( context );
-            CurrentContext = bk;
+            CurrentContext = previousContext;
         }
 
         public static void PerformAnimation( Action<AnimationContext> handler ) {

@@ -551,10 +551,10 @@ namespace BriroTro.PreviewView
 				for (int y = yMin; y < yMax; y += 5)
 					locationsY_mm.Add(y);
 
-				var d_pt = LineDrawingAtOffsets_mm(locationsX_mm, locationsY_mm, mmToPt, maximumImageAreaSize_pt);
-				d_pt.ClipGeometry = borderGeometry;
-				d_pt.Freeze();
-				drawingContext.DrawDrawing(d_pt);
+				var lineDrawing_pt = LineDrawingAtOffsets_mm(locationsX_mm, locationsY_mm, mmToPt, maximumImageAreaSize_pt);
+				lineDrawing_pt.ClipGeometry = borderGeometry;
+				lineDrawing_pt.Freeze();
+				drawingContext.DrawDrawing(lineDrawing_pt);
 			}
 
 			var borderPen = new Pen(new SolidColorBrush(Color.FromRgb(0x20, 0x20, 0x20)), 1);
@@ -767,7 +767,7 @@ namespace BriroTro.PreviewView
 					default: throw new System.Runtime.CompilerServices.SwitchExpressionException(ImageOffsetBase.VerticalPosition);
 				}
                 var xyMin = new Point(xMin, yMin);
-				var o = imageTransform.Transform(xyMin);
+				var xyMin_pt = imageTransform.Transform(xyMin);
                 var imageFrame_pt = imageTransform.TransformBounds(imageFrame_mm);
 				var oldImageViewFrame_pt = new Rect((double)ImageView.GetValue(Canvas.LeftProperty), (double)ImageView.GetValue(Canvas.TopProperty), ImageView.Width, ImageView.Height);
                 ImageView.Width = imageFrame_pt.Width;
@@ -870,7 +870,7 @@ namespace BriroTro.PreviewView
 					Rect newXFitLineRect = new Rect(finalSize);
 					newXFitLineRect.Height = 9999;
 					newXFitLineRect.Y -= 4444;
-					newXFitLineRect.X = o.X;
+					newXFitLineRect.X = xyMin_pt.X;
 					
 					if (imageOffset_mm.X % 5 == 0)
 					{
@@ -905,7 +905,7 @@ namespace BriroTro.PreviewView
 					Rect newYFitLineRect = new Rect(finalSize);
 					newYFitLineRect.Width = 9999;
 					newYFitLineRect.X -= 4444;
-					newYFitLineRect.Y = o.Y;
+					newYFitLineRect.Y = xyMin_pt.Y;
 					
 					if (imageOffset_mm.Y % 5 == 0)
 					{
