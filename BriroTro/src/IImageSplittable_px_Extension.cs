@@ -113,7 +113,7 @@ namespace BriroTro
             Size outputImageSize_px = new Size
             {
                 Width = absoluteRepeatedImageSize_px.Width,
-                Height = (int)deviceDescriptor.HeadDotCount
+                Height = deviceDescriptor.HeadDotCount
             };
 
             OverflownInset_px overflownInset_px = new OverflownInset_px() { Left = 0, Right = 0 };

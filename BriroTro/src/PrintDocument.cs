@@ -1133,7 +1133,7 @@ namespace BriroTro
 					additionalWhitespaceLength_start_mm=this.AdditionalWhitespaceLength_start_mm,
 					additionalWhitespaceLength_end_mm=this.AdditionalWhitespaceLength_end_mm,
 					currentDeviceSetting=deviceSettingElm,
-					canvasIdentifier=((Essential.IIdentification)this.Canvas)?.Identifier,
+					canvasIdentifier=this.Canvas?.Identifier,
 				},new JsonSerializerOptions{
 					DefaultIgnoreCondition=System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull,
 				});

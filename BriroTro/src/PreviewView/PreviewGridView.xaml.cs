@@ -1256,7 +1256,7 @@ namespace BriroTro.PreviewView
 
         private (double location, double diff) GetNearestOffsetInfo(double value, double interval)
         {
-            var location = (double)Math.Round(value / interval) * interval;
+            var location = Math.Round(value / interval) * interval;
             return (location, value - location);
         }
 
@@ -1447,7 +1447,7 @@ namespace BriroTro.PreviewView
 
         void StoreResizeInitialValues(Thumb thumb)
         {
-			var imageViewSize_pt = (System.Windows.Size)new System.Windows.Size(ActualWidth, ActualHeight);
+			var imageViewSize_pt = new System.Windows.Size(ActualWidth, ActualHeight);
             _translation_fixedAxis = TranslationFixedAxis.X;
             _resize_thumb = thumb;
             _resize_ptToMm_delta = PtToMmTransform(imageViewSize_pt, PrintableAreaSize_mm, ImageOffsetBase, false);

@@ -18,7 +18,7 @@ namespace BriroTro.PreviewView {
 		/// that is what makes the NumberLabel binding in the XAML re-read the text.
 		/// </summary>
 		public static DependencyProperty SequenceProperty = DependencyProperty.Register(nameof(Sequence), typeof(int), typeof(PreviewGridViewSequenceView), new PropertyMetadata(-1, (DependencyObject sender, DependencyPropertyChangedEventArgs e) => {
-			if (sender as PreviewGridViewSequenceView is PreviewGridViewSequenceView instance) {
+			if (sender is PreviewGridViewSequenceView instance) {
 				instance.PropertyChanged?.Invoke(sender, new PropertyChangedEventArgs(nameof(SequenceText)));
 				instance.UpdateColors();
 				instance.UpdateToolTip();
