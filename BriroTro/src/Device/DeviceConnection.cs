@@ -241,7 +241,7 @@ namespace BriroTro.Device
         {
             var headDotCount = DeviceDescriptor.HeadDotCount;
 
-            // Step 1: Converts the pixel format to Gray8 if the image is not grayscale
+            // Converts the pixel format to Gray8 if the image is not grayscale
             var image = new FormatConvertedBitmap(bitmap, System.Windows.Media.PixelFormats.Gray8, null, 0);
 
             var imageWidth = image.PixelWidth;
@@ -256,7 +256,7 @@ namespace BriroTro.Device
             var pixels = new byte[pixelByteCount * image.PixelHeight];
             image.CopyPixels(pixels, pixelByteCount, 0);
 
-            // Step 2: Sends columns converting into bytes
+            // Sends columns converting into bytes
             for (int columnIndex = 0; columnIndex < imageWidth; columnIndex++)
             {
                 var columnBytes = Enumerable.Repeat((byte)0, imageDataByteCount).ToList();
