@@ -48,7 +48,7 @@ namespace BriroTro
 		{
 			return JsonValueCast<T>(dictionary[key.Name]);
 		}
-		public static T? GetValueOrNull<T>(this Dictionary<string, object> dictionary, SettingsJsonKey<T> key, RequireClass<T>? _dammy = null) where T : class
+		public static T? GetValueOrNull<T>(this Dictionary<string, object> dictionary, SettingsJsonKey<T> key, RequireClass<T>? _dummy = null) where T : class
 		{
 			var value = dictionary.GetValueOrNull(key.Name);
 			if (value == null) {
@@ -57,7 +57,7 @@ namespace BriroTro
 
 			return JsonValueCast<T>(value);
 		}
-		public static T? GetValueOrNull<T>(this Dictionary<string, object> dictionary, SettingsJsonKey<T> key, RequireStruct<T>? _dammy = null) where T : struct
+		public static T? GetValueOrNull<T>(this Dictionary<string, object> dictionary, SettingsJsonKey<T> key, RequireStruct<T>? _dummy = null) where T : struct
 		{
 			var value = dictionary.GetValueOrNull(key.Name);
 			if (value == null) {

@@ -120,7 +120,7 @@ namespace BriroTro.Utilities
         }
 
         public class RequireClass<T> where T : class { }
-        public static T GetValueOrNull<T>(this Dictionary<string, object> dictionary, DictionaryArchiver.Key<T> key, RequireClass<T> _dammy = null)
+        public static T GetValueOrNull<T>(this Dictionary<string, object> dictionary, DictionaryArchiver.Key<T> key, RequireClass<T> _dummy = null)
             where T : class
         {
             var value = dictionary.GetValueOrNull(key.Name);
@@ -132,7 +132,7 @@ namespace BriroTro.Utilities
         }
 
         public class RequireStruct<T> where T : struct { }
-        public static T? GetValueOrNull<T>(this Dictionary<string, object> dictionary, DictionaryArchiver.Key<T> key, RequireStruct<T> _dammy = null)
+        public static T? GetValueOrNull<T>(this Dictionary<string, object> dictionary, DictionaryArchiver.Key<T> key, RequireStruct<T> _dummy = null)
             where T : struct
         {
             var value = dictionary.GetValueOrNull(key.Name);
