@@ -1,6 +1,6 @@
 /*
  * Namespaces that other parts import although they use nothing from them
- * (006 UI/MaintenanceBox/*Localize.cs, UI/ModelBox/ModelBoxLocalize.cs; 007 Inspector/Image.xaml.cs).
+ * (Print UI/MaintenanceBox/*Localize.cs, UI/ModelBox/ModelBoxLocalize.cs; BriroTro Inspector/Image.xaml.cs).
  * A namespace exists only through a type in it, so each holds an empty marker.
  */
 namespace DocumentKit.UIComponents
